@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.IO;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

@@ -49,8 +49,8 @@ public sealed class CapabilityProbe
     }
 
     private static bool ProbeDxgi() => DxgiScreenSource.Probe();
-    private static bool ProbeHardwareH264Encode() => H264Encoder.Probe(requireHardware: true);
-    private static bool ProbeSoftwareH264Encode() => H264Encoder.Probe(requireHardware: false);
+    private static bool ProbeHardwareH264Encode() => H264Encoder.Probe(preferHardware: true);
+    private static bool ProbeSoftwareH264Encode() => H264Encoder.Probe(preferHardware: false);
 
     private static bool ProbeH264Decode()
     {

@@ -251,9 +251,9 @@ public sealed class CapturePipeline
             case "MF-HW":
                 // A pinned H.264 variant that is not allowed or not available returns null, so the
                 // current encoder, whichever it is, stays.
-                return _h264Allowed && probe.HardwareH264Encode ? new H264Encoder(forceHardware: true) : null;
+                return _h264Allowed && probe.HardwareH264Encode ? new H264Encoder(preferHardware: true) : null;
             case "MF-SW":
-                return _h264Allowed && probe.SoftwareH264Encode ? new H264Encoder(forceHardware: false) : null;
+                return _h264Allowed && probe.SoftwareH264Encode ? new H264Encoder(preferHardware: false) : null;
             // This pin selects JPEG.
             case "OpenH264":
                 return _encoder is JpegDeltaEncoder ? null : new JpegDeltaEncoder();
@@ -264,9 +264,9 @@ public sealed class CapturePipeline
         // Auto order: hardware H.264, then software H.264, then JPEG. An encoder already matching
         // the choice is kept.
         if (_h264Allowed && probe.HardwareH264Encode)
-            return _encoder is H264Encoder hw && hw.PrefersHardware ? null : new H264Encoder(forceHardware: true);
+            return _encoder is H264Encoder hw && hw.PrefersHardware ? null : new H264Encoder(preferHardware: true);
         if (_h264Allowed && probe.SoftwareH264Encode)
-            return _encoder is H264Encoder sw && !sw.PrefersHardware ? null : new H264Encoder(forceHardware: false);
+            return _encoder is H264Encoder sw && !sw.PrefersHardware ? null : new H264Encoder(preferHardware: false);
         return _encoder is JpegDeltaEncoder ? null : new JpegDeltaEncoder();
     }
 

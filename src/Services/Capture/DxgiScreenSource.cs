@@ -219,7 +219,7 @@ namespace BranoMex.Services.Capture
                 // staging texture allows the Map below.
                 _context!.CopyResource(_staging!, tex);
 
-                var mapHr = _context.Map(_staging!, 0, MapMode.Read, MapFlags.None, out var mapped);
+                var mapHr = _context.Map(_staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out var mapped);
                 if (mapHr.Failure)
                 {
                     resource.Dispose();

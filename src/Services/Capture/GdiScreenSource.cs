@@ -24,7 +24,7 @@ public sealed class GdiScreenSource : IScreenSource
     private byte[]? _pixelBuffer;
     private int _stride;
 
-    public (int W, int H) CurrentSize => (_bounds.Width, _bounds.Height);
+    public (int Width, int Height) CurrentSize => (_bounds.Width, _bounds.Height);
     public int Stride => _stride;
 
     public bool TryAcquireFrame(int timeoutMs, out CapturedFrame frame)
