@@ -163,7 +163,7 @@ public sealed class CanvasRecorder : IDisposable
         using var output = MediaFactory.MFCreateMediaType();
         output.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
         output.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
-        output.Set(MediaTypeAttributeKeys.AvgBitrate, (float)BitrateFor(width, height));
+        output.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)BitrateFor(width, height));
         output.Set(MediaTypeAttributeKeys.FrameSize, PackSize(width, height));
         output.Set(MediaTypeAttributeKeys.FrameRate, PackSize(FramesPerSecond, 1));
         output.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);

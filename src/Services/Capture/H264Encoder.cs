@@ -337,7 +337,7 @@ public sealed class H264Encoder : IFrameEncoder
         // encoding path. The B-picture count is 0 so frames come out without reordering delay.
         TrySet(CodecApiKeys.AVLowLatencyMode, true);
         // Constant bitrate around the mean rate set on the next line.
-        TrySet(CodecApiKeys.AVEncCommonRateControlMode, (uint)eAVEncCommonRateControlMode.CBR);
+        TrySet(CodecApiKeys.AVEncCommonRateControlMode, (uint)AVEncCommonRateControlMode.CBR);
         TrySet(CodecApiKeys.AVEncCommonMeanBitRate, (uint)bitrate);
         // 100 leans toward quality over speed on the 0–100 scale.
         TrySet(CodecApiKeys.AVEncCommonQualityVsSpeed, 100u);
@@ -581,7 +581,7 @@ public sealed class H264Encoder : IFrameEncoder
         try
         {
             // Errors are ignored because the transform may be in any state here.
-            _transform?.ProcessMessage(TMessageType.NotifyEndOfStream, UIntPtr.Zero);
+            _transform?.ProcessMessage(TMessageType.MessageNotifyEndOfStream, UIntPtr.Zero);
         }
         catch { }
         // Dropped with the transform so no property set reaches the released object.

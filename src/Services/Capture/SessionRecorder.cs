@@ -99,7 +99,7 @@ public sealed class SessionRecorder : System.IDisposable
             // bits, giving 0x0000078000000438.
             outputType.Set(MediaTypeAttributeKeys.FrameSize, PackSize(_width, _height));
             outputType.Set(MediaTypeAttributeKeys.FrameRate, PackSize(30, 1));
-            outputType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)MFVideoInterlaceMode.Progressive);
+            outputType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
             outputType.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackSize(1, 1));
             _videoStreamIndex = _writer.AddStream(outputType);
 
