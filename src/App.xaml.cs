@@ -18,6 +18,15 @@ public partial class App : System.Windows.Application
         // logged.
         DispatcherUnhandledException += OnDispatcherUnhandledException;
 
+        // Started by UpdateService.LaunchApplier: copy this version over the install folder and
+        // exit with the applier's result; the main window never opens.
+        if (e.Args.Length >= 3 && e.Args[0] == UpdateService.ApplyUpdateArg)
+        {
+            StartupUri = null;
+            Shutdown(UpdateApplier.Run(e.Args[1], int.Parse(e.Args[2]), e.Args[3..]));
+            return;
+        }
+
         Localization.Instance.Load("en");
         ThemeManager.Apply(AppSettings.Load().Theme);
         FirewallRuleOk = EnsureFirewallRule();
