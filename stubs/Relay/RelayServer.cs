@@ -427,10 +427,10 @@ public sealed class RelayServer : IAsyncDisposable
 
     private Task DashboardAsync(HttpContext ctx)
     {
-        string[] emails;
+        string?[] emails;
         lock (_lock)
         {
-            emails = _emailByToken.Values.Distinct().Select(WebUtility.HtmlEncode).ToArray()!;
+            emails = _emailByToken.Values.Distinct().Select(WebUtility.HtmlEncode).ToArray();
         }
         string account = emails.Length == 0 ? "No account is linked." : "Linked account: " + string.Join(", ", emails);
         return WritePageAsync(ctx, $"<h1>Dashboard</h1><p>{account}</p><p>Subscriptions are not available on this relay stand-in.</p>");
