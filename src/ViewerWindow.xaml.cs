@@ -851,7 +851,7 @@ public partial class ViewerWindow : Window
         };
         _lossReportTimer.Start();
 
-        if (AppSettings.Load().SessionWindowsSeparateInTaskbar)
+        if (AppSettings.Load().SessionWindowsSeparateInTaskbar != false)
         {
             // Gives each host its own taskbar identity. It is cleared again when the window
             // closes.
