@@ -20,7 +20,7 @@ public static class OpenH264Provisioning
         AppSettings.Save(settings);
 
         var loc = Localization.Instance;
-        if (BranoMex.Dialogs.Dialog.Confirm(
+        if (BranoMex.Services.Dialog.Confirm(
             loc.T("OpenH264_Title"),
             loc.T("OpenH264_Body"),
             loc.T("OpenH264_OpenPage"),
