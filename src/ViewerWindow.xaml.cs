@@ -351,11 +351,11 @@ public partial class ViewerWindow : Window
         {
             if (IsSyncPoint(item.Kind))
             {
-                // A sync point (JPEG keyframe or H.264 IDR) makes everything older redundant.
-                int discarded = _pending.Count;
+                // A sync point (JPEG keyframe or H.264 IDR) makes every older frame redundant; an
+                // H.264 config sent just before the IDR stays, as the decoder and recorder need it.
+                int discarded = _pending.RemoveAll(p => p.Kind != RenderKind.H264Config);
                 _statDropped += discarded;
                 _lossReportDropped += discarded;
-                _pending.Clear();
                 if (item.Kind == RenderKind.H264Key) _h264NeedsSync = false;
             }
             else if (item.Kind == RenderKind.H264Delta)
