@@ -578,7 +578,7 @@ namespace BranoMex
             // No update is applied during a host or viewer session. The test is repeated after the
             // dialog and after the download because a session can start while either is in
             // progress.
-            if ((_hostService?.IsRunning ?? false) || _viewerWindow != null)
+            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null || _viewerWindow != null)
             {
                 UpdateApplier.Log($"{info.Version} is available; deferred, a session is running");
                 return;
@@ -606,7 +606,7 @@ namespace BranoMex
             {
                 return;
             }
-            if ((_hostService?.IsRunning ?? false) || _viewerWindow != null)
+            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null || _viewerWindow != null)
             {
                 return;
             }
@@ -629,7 +629,7 @@ namespace BranoMex
                 }
                 return;
             }
-            if ((_hostService?.IsRunning ?? false) || _viewerWindow != null)
+            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null || _viewerWindow != null)
             {
                 UpdateApplier.Log($"{info.Version} downloaded; not applied, a session started meanwhile");
                 SetRelayStatus(loc.T("Status_Connected"), StatusKind.Good);
