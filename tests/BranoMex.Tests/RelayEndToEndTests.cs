@@ -1,0 +1,111 @@
+using System.Threading.Channels;
+using BranoMex.Models;
+using BranoMex.Services;
+
+namespace BranoMex.Tests;
+
+public class RelayEndToEndTests(RelayFixture relay) : IClassFixture<RelayFixture>
+{
+    /// <summary>A WebSocketManager as MainWindow uses it, with what it receives queued.</summary>
+    private sealed class Peer : IAsyncDisposable
+    {
+        public readonly WebSocketManager Ws = new();
+        private readonly Channel<WsMessage> _messages = Channel.CreateUnbounded<WsMessage>();
+        private readonly Channel<byte[]> _binary = Channel.CreateUnbounded<byte[]>();
+        public string Id = "";
+
+        public static async Task<Peer> RegisterAsync(string url)
+        {
+            var peer = new Peer();
+            peer.Ws.MessageReceived += (_, m) => peer._messages.Writer.TryWrite(m);
+            peer.Ws.BinaryReceived += (_, b) => peer._binary.Writer.TryWrite(b.ToArray());
+            await peer.Ws.ConnectAsync(url);
+            await peer.Ws.SendAsync(new WsMessage { Type = "RequestId", DeviceHash = "0123abcd" });
+            var assigned = await peer.NextAsync();
+            Assert.Equal("IdAssigned", assigned.Type);
+            peer.Id = assigned.ClientId!;
+            return peer;
+        }
+
+        public async Task<WsMessage> NextAsync()
+        {
+            using var timeout = new CancellationTokenSource(5000);
+            return await _messages.Reader.ReadAsync(timeout.Token);
+        }
+
+        public async Task<byte[]> NextBinaryAsync()
+        {
+            using var timeout = new CancellationTokenSource(5000);
+            return await _binary.Reader.ReadAsync(timeout.Token);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Ws.CloseAsync();
+            Ws.Dispose();
+        }
+    }
+
+    [Fact]
+    public async Task TwoProgramsFindEachOtherAndTalkThroughTheRelay()
+    {
+        await using var host = await Peer.RegisterAsync(relay.Url);
+        await using var viewer = await Peer.RegisterAsync(relay.Url);
+        Assert.Matches("^[1-9][0-9]{8}$", host.Id);
+        Assert.Matches("^[1-9][0-9]{8}$", viewer.Id);
+        Assert.NotEqual(host.Id, viewer.Id);
+
+        string unknownId = host.Id == "100000000" || viewer.Id == "100000000" ? "100000001" : "100000000";
+        await viewer.Ws.SendAsync(new WsMessage { Type = "ConnectRequest", TargetId = unknownId });
+        var error = await viewer.NextAsync();
+        Assert.Equal(("ConnectError", "ClientNotFound"), (error.Type, error.Code));
+
+        // The relay stamps the sender's ID over whatever the sender wrote.
+        await viewer.Ws.SendAsync(new WsMessage { Type = "ConnectRequest", TargetId = host.Id, FromId = "999999999", SupportsPake = true });
+        var request = await host.NextAsync();
+        Assert.Equal(("ConnectRequest", viewer.Id), (request.Type, request.FromId));
+
+        // J-PAKE across the relay in MainWindow's order, then the session keys on both sides.
+        string secret = SecureRandom.AlphanumericCode(8);
+        var hostPake = PakeSession.CreateForHost(secret);
+        var viewerPake = PakeSession.CreateForViewer(secret);
+        async Task<string> Pass(Peer from, Peer to, string type, string payload)
+        {
+            await from.Ws.SendAsync(new WsMessage { Type = type, TargetId = to.Id, PakeKind = "temp", PakePayload = payload });
+            var m = await to.NextAsync();
+            Assert.Equal((type, from.Id), (m.Type, m.FromId));
+            return m.PakePayload!;
+        }
+        viewerPake.ReceiveRound1(await Pass(host, viewer, "JPakeRound1", hostPake.CreateRound1()));
+        hostPake.ReceiveRound1(await Pass(viewer, host, "JPakeRound1", viewerPake.CreateRound1()));
+        viewerPake.ReceiveRound2(await Pass(host, viewer, "JPakeRound2", hostPake.CreateRound2()));
+        hostPake.ReceiveRound2(await Pass(viewer, host, "JPakeRound2", viewerPake.CreateRound2()));
+        string hostRound3 = await Pass(host, viewer, "JPakeRound3", hostPake.CreateRound3());
+        string viewerRound3 = viewerPake.CreateRound3();
+        viewerPake.ReceiveRound3(hostRound3);
+        hostPake.ReceiveRound3(await Pass(viewer, host, "JPakeRound3", viewerRound3));
+
+        await host.Ws.SendAsync(new WsMessage { Type = "ConnectAccept", TargetId = viewer.Id, E2E = true, PakeKind = "temp" });
+        Assert.Equal("ConnectAccept", (await viewer.NextAsync()).Type);
+        host.Ws.SetSessionCrypto(viewer.Id, SessionKeys.Create(hostPake.DerivedKeyMaterial, true));
+        viewer.Ws.SetSessionCrypto(host.Id, SessionKeys.Create(viewerPake.DerivedKeyMaterial, false));
+
+        await viewer.Ws.SendAsync(new WsMessage { Type = "ChatMessage", TargetId = host.Id, ChatText = "hi" });
+        var chat = await host.NextAsync();
+        Assert.Equal(("ChatMessage", "hi", viewer.Id), (chat.Type, chat.ChatText, chat.FromId));
+        // The session's binary frames go sealed.
+        await host.Ws.SendBinaryAsync(new byte[] { 1, 2, 3 });
+        Assert.Equal(new byte[] { 1, 2, 3 }, await viewer.NextBinaryAsync());
+
+        // A plain ChatMessage from the peer is dropped; the SessionPing after it, allowed plain, arrives.
+        host.Ws.ClearSessionCrypto(viewer.Id);
+        await host.Ws.SendAsync(new WsMessage { Type = "ChatMessage", TargetId = viewer.Id, ChatText = "plain" });
+        await host.Ws.SendAsync(new WsMessage { Type = "SessionPing", TargetId = viewer.Id });
+        Assert.Equal("SessionPing", (await viewer.NextAsync()).Type);
+
+        // A closed socket ends the session: the peer hears Disconnect from it.
+        await host.Ws.CloseAsync();
+        var gone = await viewer.NextAsync();
+        Assert.Equal(("Disconnect", host.Id), (gone.Type, gone.FromId));
+    }
+}
