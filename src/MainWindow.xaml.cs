@@ -133,6 +133,8 @@ namespace BranoMex
         public MainWindow()
         {
             InitializeComponent();
+            // The session overlay (a field) is the first Window made, so WPF took it as the main window.
+            Application.Current.MainWindow = this;
             _settings = AppSettings.Load();
             // A fresh 6-character temporary password is made on every start and kept only in
             // memory.
