@@ -137,6 +137,44 @@ namespace BranoMex.Services.Capture
         }
 
         /// <summary>
+        /// Creates the D3D11 device and context when there are none, then duplicates the output
+        /// for MonitorIndex. Returns false on any failure, leaving no duplication behind.
+        /// </summary>
+        private bool TryInitialize()
+        {
+            try
+            {
+                if (_device == null)
+                {
+                    // BGRA support is what the B8G8R8A8 desktop and staging textures need.
+                    var hr = D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
+                        new[] { FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0 },
+                        out ID3D11Device device, out ID3D11DeviceContext context);
+                    if (hr.Failure) return false;
+                    _device = device;
+                    _context = context;
+                }
+
+                using var dxgiDevice = _device.QueryInterface<IDXGIDevice>();
+                using var output = FindOutput(dxgiDevice, _monitorIndex);
+                if (output == null) return false;
+                using var output1 = output.QueryInterface<IDXGIOutput1>();
+                // Fails with E_ACCESSDENIED on the secure desktop and NOT_CURRENTLY_AVAILABLE when
+                // too many duplications exist; the catch below turns that into false.
+                _duplication = output1.DuplicateOutput(_device);
+                var mode = _duplication.Description.ModeDescription;
+                CurrentSize = ((int)mode.Width, (int)mode.Height);
+                _everInitialized = true;
+                return true;
+            }
+            catch
+            {
+                DisposeDuplicationOnly();
+                return false;
+            }
+        }
+
+        /// <summary>
         /// True after 3 failed initial attempts with no success, or after more than 90 seconds of
         /// continuous loss.
         /// </summary>
