@@ -133,6 +133,8 @@ namespace BranoMex
         public MainWindow()
         {
             InitializeComponent();
+            // The session overlay (a field) is the first Window made, so WPF took it as the main window.
+            Application.Current.MainWindow = this;
             _settings = AppSettings.Load();
             // A fresh 6-character temporary password is made on every start and kept only in
             // memory.
@@ -578,7 +580,7 @@ namespace BranoMex
             // No update is applied during a host or viewer session. The test is repeated after the
             // dialog and after the download because a session can start while either is in
             // progress.
-            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null)
+            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null || _viewerWindow != null)
             {
                 UpdateApplier.Log($"{info.Version} is available; deferred, a session is running");
                 return;
@@ -606,7 +608,7 @@ namespace BranoMex
             {
                 return;
             }
-            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null)
+            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null || _viewerWindow != null)
             {
                 return;
             }
@@ -629,7 +631,7 @@ namespace BranoMex
                 }
                 return;
             }
-            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null)
+            if ((_hostService?.IsRunning ?? false) || _activeViewerId != null || _viewerWindow != null)
             {
                 UpdateApplier.Log($"{info.Version} downloaded; not applied, a session started meanwhile");
                 SetRelayStatus(loc.T("Status_Connected"), StatusKind.Good);
