@@ -8,15 +8,27 @@ namespace BranoMex.Models;
 /// </summary>
 public class Contact
 {
+    /// <summary>
+    /// The partner's nine-digit ID; contacts merge by it.
+    /// </summary>
     [JsonProperty("id")]
     public string Id { get; set; } = string.Empty;
 
+    /// <summary>
+    /// The name the user gave the contact.
+    /// </summary>
     [JsonProperty("name")]
     public string? Name { get; set; }
 
+    /// <summary>
+    /// The group the contact is shown under, or null.
+    /// </summary>
     [JsonProperty("group")]
     public string? Group { get; set; }
 
+    /// <summary>
+    /// The MAC address that wake-on-LAN sends to, or null.
+    /// </summary>
     [JsonProperty("macAddress")]
     public string? MacAddress { get; set; }
 

@@ -69,6 +69,7 @@ public sealed class LowLevelKeyboardHook : IDisposable
     /// <summary>While this returns true, the Windows keys and Alt+Tab's Tab are intercepted.</summary>
     public Func<bool>? InterceptShortcutsWhen { get; set; }
 
+    /// <summary>Prepares the hook; Install sets it.</summary>
     public LowLevelKeyboardHook()
     {
         _proc = HookProc;

@@ -144,8 +144,10 @@ namespace BranoMex.Services.Capture
         {
             try
             {
-                if (_device == null)
+                // A removed device (driver reset, GPU timeout) can't duplicate again: start over.
+                if (_device == null || _device.DeviceRemovedReason.Failure)
                 {
+                    DisposeDeviceChain();
                     // BGRA support is what the B8G8R8A8 desktop and staging textures need.
                     var hr = D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
                         new[] { FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0 },
