@@ -1,11 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using BranoMex.Services;
 
 namespace BranoMex.Tests;
 
-public class DirectChannelTests
+public class DirectChannelTests(RelayFixture relay) : IClassFixture<RelayFixture>
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
@@ -114,27 +113,12 @@ public class DirectChannelTests
     [Fact]
     public async Task UdpChannelsLearnTheirLoopbackAddressConnectAndDeliverAFrameLargerThanADatagram()
     {
-        // Stands in for the relay's reflexive-address responder: each datagram is answered with
-        // the sender's "ip:port".
-        using var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var responderPort = ((IPEndPoint)responder.Client.LocalEndPoint!).Port;
-        using var stop = new CancellationTokenSource();
-        _ = Task.Run(async () =>
-        {
-            while (!stop.IsCancellationRequested)
-            {
-                var got = await responder.ReceiveAsync(stop.Token);
-                await responder.SendAsync(Encoding.ASCII.GetBytes(got.RemoteEndPoint.ToString()), got.RemoteEndPoint, stop.Token);
-            }
-        });
-
         var token = DirectChannel.NewToken();
         using var host = new UdpDirectChannel(token);
         using var viewer = new UdpDirectChannel(token);
-        // Only the loopback candidate, the one the responder reported, is probed.
-        var hostCandidates = (await host.GatherCandidatesAsync("127.0.0.1", responderPort, CancellationToken.None)).Where(c => c.StartsWith("127.0.0.1:")).ToList();
-        var viewerCandidates = (await viewer.GatherCandidatesAsync("127.0.0.1", responderPort, CancellationToken.None)).Where(c => c.StartsWith("127.0.0.1:")).ToList();
-        stop.Cancel();
+        // Only the loopback candidate, the one the relay's address echo reported, is probed.
+        var hostCandidates = (await host.GatherCandidatesAsync("127.0.0.1", relay.StunPort, CancellationToken.None)).Where(c => c.StartsWith("127.0.0.1:")).ToList();
+        var viewerCandidates = (await viewer.GatherCandidatesAsync("127.0.0.1", relay.StunPort, CancellationToken.None)).Where(c => c.StartsWith("127.0.0.1:")).ToList();
         Assert.Single(hostCandidates);
         Assert.Single(viewerCandidates);
 

@@ -9,50 +9,18 @@ public sealed class FileTransferTests(RelayFixture relay) : IClassFixture<RelayF
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly string _dir = Directory.CreateTempSubdirectory("branomex-ft-").FullName;
-    private Client _a = null!, _b = null!;
-
-    /// <summary>A WebSocketManager registered at the relay, with the messages it receives queued.</summary>
-    private sealed class Client
-    {
-        public readonly WebSocketManager Ws = new();
-        public readonly Channel<WsMessage> Messages = Channel.CreateUnbounded<WsMessage>();
-        public string Id = "";
-
-        public static async Task<Client> ConnectAsync(string url)
-        {
-            var client = new Client();
-            client.Ws.MessageReceived += (_, m) => client.Messages.Writer.TryWrite(m);
-            await client.Ws.ConnectAsync(url);
-            await client.Ws.SendAsync(new WsMessage { Type = "RequestId", DeviceHash = Guid.NewGuid().ToString("N") });
-            client.Id = (await client.NextAsync("IdAssigned")).ClientId!;
-            return client;
-        }
-
-        /// <summary>The next message of one of these types; others are skipped.</summary>
-        public async Task<WsMessage> NextAsync(params string[] types)
-        {
-            using var timeout = new CancellationTokenSource(Wait);
-            while (true)
-            {
-                var message = await Messages.Reader.ReadAsync(timeout.Token);
-                if (types.Contains(message.Type)) return message;
-            }
-        }
-    }
+    private RelayPeer _a = null!, _b = null!;
 
     public async Task InitializeAsync()
     {
-        _a = await Client.ConnectAsync(relay.Url);
-        _b = await Client.ConnectAsync(relay.Url);
+        _a = await RelayPeer.ConnectAsync(relay.Url);
+        _b = await RelayPeer.ConnectAsync(relay.Url);
     }
 
     public async Task DisposeAsync()
     {
-        foreach (var client in new[] { _a, _b })
-        {
-            await client.Ws.CloseAsync();
-            client.Ws.Dispose();
-        }
+        await _a.DisposeAsync();
+        await _b.DisposeAsync();
         Directory.Delete(_dir, true);
     }
 

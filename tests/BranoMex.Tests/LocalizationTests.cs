@@ -82,7 +82,7 @@ public class LocalizationTests
         var keys = SourceKeys();
         Assert.Contains("Error_HostBusy", keys);          // reached only through ErrorCodeToLocaleKey
         var english = Table("en");
-        Assert.Empty(keys.Where(k => !english.ContainsKey(k)));
+        Assert.DoesNotContain(keys, k => !english.ContainsKey(k));
 
         // Czech leaves only the program's bare name to English, and keeps every placeholder.
         var czech = Table("cs");

@@ -1,4 +1,3 @@
-using System.Threading.Channels;
 using BranoMex.Models;
 using BranoMex.Services;
 
@@ -6,51 +5,11 @@ namespace BranoMex.Tests;
 
 public class RelayEndToEndTests(RelayFixture relay) : IClassFixture<RelayFixture>
 {
-    /// <summary>A WebSocketManager as MainWindow uses it, with what it receives queued.</summary>
-    private sealed class Peer : IAsyncDisposable
-    {
-        public readonly WebSocketManager Ws = new();
-        private readonly Channel<WsMessage> _messages = Channel.CreateUnbounded<WsMessage>();
-        private readonly Channel<byte[]> _binary = Channel.CreateUnbounded<byte[]>();
-        public string Id = "";
-
-        public static async Task<Peer> RegisterAsync(string url)
-        {
-            var peer = new Peer();
-            peer.Ws.MessageReceived += (_, m) => peer._messages.Writer.TryWrite(m);
-            peer.Ws.BinaryReceived += (_, b) => peer._binary.Writer.TryWrite(b.ToArray());
-            await peer.Ws.ConnectAsync(url);
-            await peer.Ws.SendAsync(new WsMessage { Type = "RequestId", DeviceHash = "0123abcd" });
-            var assigned = await peer.NextAsync();
-            Assert.Equal("IdAssigned", assigned.Type);
-            peer.Id = assigned.ClientId!;
-            return peer;
-        }
-
-        public async Task<WsMessage> NextAsync()
-        {
-            using var timeout = new CancellationTokenSource(5000);
-            return await _messages.Reader.ReadAsync(timeout.Token);
-        }
-
-        public async Task<byte[]> NextBinaryAsync()
-        {
-            using var timeout = new CancellationTokenSource(5000);
-            return await _binary.Reader.ReadAsync(timeout.Token);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await Ws.CloseAsync();
-            Ws.Dispose();
-        }
-    }
-
     [Fact]
     public async Task TwoProgramsFindEachOtherAndTalkThroughTheRelay()
     {
-        await using var host = await Peer.RegisterAsync(relay.Url);
-        await using var viewer = await Peer.RegisterAsync(relay.Url);
+        await using var host = await RelayPeer.ConnectAsync(relay.Url);
+        await using var viewer = await RelayPeer.ConnectAsync(relay.Url);
         Assert.Matches("^[1-9][0-9]{8}$", host.Id);
         Assert.Matches("^[1-9][0-9]{8}$", viewer.Id);
         Assert.NotEqual(host.Id, viewer.Id);
@@ -69,7 +28,7 @@ public class RelayEndToEndTests(RelayFixture relay) : IClassFixture<RelayFixture
         string secret = SecureRandom.AlphanumericCode(8);
         var hostPake = PakeSession.CreateForHost(secret);
         var viewerPake = PakeSession.CreateForViewer(secret);
-        async Task<string> Pass(Peer from, Peer to, string type, string payload)
+        async Task<string> Pass(RelayPeer from, RelayPeer to, string type, string payload)
         {
             await from.Ws.SendAsync(new WsMessage { Type = type, TargetId = to.Id, PakeKind = "temp", PakePayload = payload });
             var m = await to.NextAsync();
@@ -94,8 +53,10 @@ public class RelayEndToEndTests(RelayFixture relay) : IClassFixture<RelayFixture
         var chat = await host.NextAsync();
         Assert.Equal(("ChatMessage", "hi", viewer.Id), (chat.Type, chat.ChatText, chat.FromId));
         // The session's binary frames go sealed.
+        var frame = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.Ws.BinaryReceived += (_, b) => frame.TrySetResult(b.ToArray());
         await host.Ws.SendBinaryAsync(new byte[] { 1, 2, 3 });
-        Assert.Equal(new byte[] { 1, 2, 3 }, await viewer.NextBinaryAsync());
+        Assert.Equal(new byte[] { 1, 2, 3 }, await frame.Task.WaitAsync(TimeSpan.FromSeconds(5)));
 
         // A plain ChatMessage from the peer is dropped; the SessionPing after it, allowed plain, arrives.
         host.Ws.ClearSessionCrypto(viewer.Id);

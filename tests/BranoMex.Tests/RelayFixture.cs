@@ -1,3 +1,5 @@
+using System.Threading.Channels;
+using BranoMex.Models;
 using BranoMex.Relay;
 
 namespace BranoMex.Tests;
@@ -19,4 +21,39 @@ public sealed class RelayFixture : IAsyncLifetime
     public async Task InitializeAsync() => _relay = await RelayServer.StartAsync("127.0.0.1", 0, 0);
 
     public async Task DisposeAsync() => await _relay!.DisposeAsync();
+}
+
+/// <summary>A WebSocketManager as MainWindow uses it, registered at the relay, with the messages it receives queued.</summary>
+public sealed class RelayPeer : IAsyncDisposable
+{
+    private readonly Channel<WsMessage> _messages = Channel.CreateUnbounded<WsMessage>();
+    public readonly WebSocketManager Ws = new();
+    public string Id = "";
+
+    public static async Task<RelayPeer> ConnectAsync(string url)
+    {
+        var peer = new RelayPeer();
+        peer.Ws.MessageReceived += (_, m) => peer._messages.Writer.TryWrite(m);
+        await peer.Ws.ConnectAsync(url);
+        await peer.Ws.SendAsync(new WsMessage { Type = "RequestId", DeviceHash = Guid.NewGuid().ToString("N") });
+        peer.Id = (await peer.NextAsync("IdAssigned")).ClientId!;
+        return peer;
+    }
+
+    /// <summary>The next message of one of these types, others skipped; with no types, the next message.</summary>
+    public async Task<WsMessage> NextAsync(params string[] types)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        while (true)
+        {
+            var message = await _messages.Reader.ReadAsync(timeout.Token);
+            if (types.Length == 0 || types.Contains(message.Type)) return message;
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Ws.CloseAsync();
+        Ws.Dispose();
+    }
 }

@@ -1,6 +1,3 @@
-using System.IO;
-using BranoMex.Models;
-
 namespace BranoMex.Tests;
 
 /// <summary>
