@@ -22,9 +22,7 @@ public partial class App : System.Windows.Application
         // exit with the applier's result; the main window never opens.
         if (e.Args.Length >= 3 && e.Args[0] == UpdateService.ApplyUpdateArg)
         {
-            StartupUri = null;
-            Shutdown(UpdateApplier.Run(e.Args[1], int.Parse(e.Args[2]), e.Args[3..]));
-            return;
+            Environment.Exit(UpdateApplier.Run(e.Args[1], int.Parse(e.Args[2]), e.Args[3..]));
         }
 
         Localization.Instance.Load("en");

@@ -765,7 +765,7 @@ namespace BranoMex
                 return;
             }
             // _reconnectPending keeps disconnect events and failed connects from starting parallel
-            // waits.
+            // waits. It covers the wait only, so a failed connect schedules the next attempt.
             if (_reconnectPending)
             {
                 return;
@@ -778,18 +778,18 @@ namespace BranoMex
                 // 5 waits 10 s, and attempt 15 and later wait 30 s. The counter resets after a
                 // successful registration and when the server URL is applied.
                 await Task.Delay(Math.Min(30000, 2000 * _reconnectAttempt));
-                // The socket may have been reconnected meanwhile, by Apply or by the identity
-                // retry loop.
-                if (_closing || _ws.IsConnected)
-                {
-                    return;
-                }
-                await ConnectAndRegisterAsync();
             }
             finally
             {
                 _reconnectPending = false;
             }
+            // The socket may have been reconnected meanwhile, by Apply or by the identity
+            // retry loop.
+            if (_closing || _ws.IsConnected)
+            {
+                return;
+            }
+            await ConnectAndRegisterAsync();
         }
 
         /// <summary>

@@ -1188,6 +1188,8 @@ public partial class ViewerWindow : Window
         _videoStallTimer.Stop();
         _peerTimeout.Stop();
         _pingTimer.Stop();
+        // The ended session's keys go, so a new request to this host goes out plain.
+        _ws.ClearSessionCrypto(_hostId);
 
         DisconnectBannerText.Text = message;
         DisconnectBanner.Visibility = Visibility.Visible;
