@@ -161,5 +161,17 @@ public sealed class FileTransferTests(RelayFixture relay) : IClassFixture<RelayF
         string landed = await done.Task.WaitAsync(Wait);
         Assert.Equal(Path.Combine(folder, "copied.txt"), landed);
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(landed));
+
+        // A second paste into that folder leaves the file that is there alone.
+        File.WriteAllText(landed, "mine");
+        var again = new TaskCompletionSource<string>();
+        var failed = new TaskCompletionSource<string>();
+        paster.ClipboardOfferReceived += (newId, _, _) => again.TrySetResult(newId);
+        paster.TransferFailed += (_, reason) => failed.TrySetResult(reason);
+        await copier.AnnounceClipboardFileAsync(source);
+        await paster.RequestClipboardPasteAsync(await again.Task.WaitAsync(Wait), folder);
+        Assert.Equal("write-failed", await failed.Task.WaitAsync(Wait));
+        Assert.Equal("mine", File.ReadAllText(landed));
+        Assert.Equal(new[] { landed }, Directory.GetFiles(folder));
     }
 }

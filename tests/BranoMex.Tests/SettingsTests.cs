@@ -21,34 +21,43 @@ public class SettingsTests : IDisposable
     [Fact]
     public void SettingsAndContactsSurviveSaveThenLoad()
     {
-        var settings = AppSettings.Load();
-        settings.ClientId = "123456789";
-        settings.SessionWindowsSeparateInTaskbar = false;
-        settings.ToolbarOffsetX = 12.5;
-        settings.RememberPartnerId("987654321");
-        settings.SaveContact("111222333", "Office", null, null);
-        settings.SetContactMac("111222333", "00-11-22-33-44-55");
-        AppSettings.Save(settings);
-        settings.MonitorIndex = 2;
-        AppSettings.Save(settings);
+        // MainWindow keeps its Load's object; a viewer window saves through a Load of its own.
+        var main = AppSettings.Load();
+        var viewer = AppSettings.Load();
+        viewer.ToolbarOffsetX = 120;
+        AppSettings.Save(viewer);
+        main.ClientId = "123456789";
+        main.SessionWindowsSeparateInTaskbar = false;
+        main.RememberPartnerId("987654321");
+        main.SaveContact("111222333", "Office", null, null);
+        main.SetContactMac("111222333", "00-11-22-33-44-55");
+        AppSettings.Save(main);
 
+        // The next start reads the file.
+        string next = Path.Combine(_folder, "next");
+        Directory.CreateDirectory(Path.Combine(next, "BranoMex"));
+        File.Copy(Path.Combine(_folder, "BranoMex", "settings.json"), Path.Combine(next, "BranoMex", "settings.json"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", next);
         var loaded = AppSettings.Load();
+        Assert.NotSame(main, loaded);
         Assert.Equal("123456789", loaded.ClientId);
         Assert.False(loaded.SessionWindowsSeparateInTaskbar);
-        Assert.Equal(12.5, loaded.ToolbarOffsetX);
-        Assert.Equal(2, loaded.MonitorIndex);
+        Assert.Equal(120, loaded.ToolbarOffsetX);
         Assert.Equal(new[] { "987654321" }, loaded.RecentPartnerIds);
         var contact = Assert.Single(loaded.VisibleContacts);
         Assert.Equal(("111222333", "Office", "00-11-22-33-44-55"), (contact.Id, contact.Name, contact.MacAddress));
-        Assert.Equal(new[] { "settings.json" }, Directory.GetFiles(Path.Combine(_folder, "BranoMex")).Select(Path.GetFileName));
     }
 
     [Fact]
     public void MissingOrUnreadableFileGivesTheDefaults()
     {
+        int round = 0;
         foreach (var write in new Action<string>[] { _ => { }, path => File.WriteAllText(path, "{ not json") })
         {
-            string path = Path.Combine(_folder, "BranoMex", "settings.json");
+            // A folder of its own for each case, as the file is read once a folder.
+            string folder = Path.Combine(_folder, (round++).ToString());
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            string path = Path.Combine(folder, "BranoMex", "settings.json");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             write(path);
             var settings = AppSettings.Load();

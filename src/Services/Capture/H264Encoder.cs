@@ -384,7 +384,8 @@ public sealed class H264Encoder : IFrameEncoder
     /// </summary>
     private static ICodecAPI? TryGetCodecApi(IMFTransform transform)
     {
-        try { return transform as ICodecAPI; }
+        // A Vortice transform is no runtime COM wrapper, so the interface is asked of its pointer.
+        try { return Marshal.GetObjectForIUnknown(transform.NativePointer) as ICodecAPI; }
         catch { return null; }
     }
 
@@ -584,7 +585,8 @@ public sealed class H264Encoder : IFrameEncoder
             _transform?.ProcessMessage(TMessageType.MessageNotifyEndOfStream, UIntPtr.Zero);
         }
         catch { }
-        // Dropped with the transform so no property set reaches the released object.
+        // Released with the transform so no property set reaches the released object.
+        if (_codecApi is not null) Marshal.ReleaseComObject(_codecApi);
         _codecApi = null;
         _transform?.Dispose();
         _transform = null;
