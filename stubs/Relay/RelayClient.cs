@@ -29,6 +29,9 @@ internal sealed class RelayClient
     /// <summary>The device token that links this connection to an account, or null.</summary>
     public string? DeviceToken { get; set; }
 
+    /// <summary>The host:port that the program used to reach the relay (for the link address).</summary>
+    public string Authority { get; init; } = "";
+
     /// <summary>
     /// Reads the next whole message; null once the program closed the socket (the close is
     /// answered).

@@ -1,5 +1,6 @@
 // Stand-in for the BranoMex relay server: IDs, message routing between programs, sessions,
-// the UDP address echo and a plain sign-in (link code page, account link, contacts), in memory.
+// the UDP address echo, a plain sign-in (link code page, account link, contacts), the free plan
+// for every device and server load for an admin account, in memory.
 
 using System.Globalization;
 using System.Net;
@@ -21,21 +22,25 @@ public sealed class RelayServer : IAsyncDisposable
     private const int LinkCodeSeconds = 600;
     // Link codes leave out 0/O and 1/I, which read alike.
     private const string LinkCodeChars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+    private static readonly TimeSpan StatsInterval = TimeSpan.FromSeconds(5);
 
     private readonly object _lock = new();
     private readonly Dictionary<string, string?> _deviceById = new();
     private readonly Dictionary<string, RelayClient> _online = new();
-    private readonly Dictionary<string, (RelayClient Client, DateTime Expires)> _linkCodes = new();
+    private readonly Dictionary<string, (string Id, DateTime Expires)> _linkCodes = new();
     private readonly Dictionary<string, string> _emailByToken = new();
+    private readonly Dictionary<string, string?> _deviceByToken = new();
     private readonly Dictionary<string, JsonNode?> _contactsByEmail = new();
     private readonly WebApplication _app;
     private readonly UdpClient _udp;
     private readonly string _authority;
+    private readonly string? _adminEmail;
 
-    private RelayServer(WebApplication app, UdpClient udp)
+    private RelayServer(WebApplication app, UdpClient udp, string? adminEmail)
     {
         _app = app;
         _udp = udp;
+        _adminEmail = adminEmail;
         // The bound address as host:port, with the port Kestrel chose when 0 was asked for.
         _authority = new Uri(app.Urls.First()).Authority;
     }
@@ -48,8 +53,9 @@ public sealed class RelayServer : IAsyncDisposable
 
     /// <summary>
     /// Starts the relay on address:port (TCP) and address:stunPort (UDP); port 0 takes a free one.
+    /// An account linked with adminEmail is an admin.
     /// </summary>
-    public static async Task<RelayServer> StartAsync(string address, int port, int stunPort)
+    public static async Task<RelayServer> StartAsync(string address, int port, int stunPort, string? adminEmail = null)
     {
         var ip = IPAddress.Parse(address);
         var builder = WebApplication.CreateSlimBuilder();
@@ -63,8 +69,9 @@ public sealed class RelayServer : IAsyncDisposable
         app.MapPost("/link", ctx => server!.LinkSubmitAsync(ctx));
         app.MapGet("/dashboard.html", ctx => server!.DashboardAsync(ctx));
         await app.StartAsync();
-        server = new RelayServer(app, new UdpClient(new IPEndPoint(ip, stunPort)));
+        server = new RelayServer(app, new UdpClient(new IPEndPoint(ip, stunPort)), adminEmail);
         _ = server.EchoAddressesAsync();
+        _ = server.SendStatsAsync();
         return server;
     }
 
@@ -103,6 +110,50 @@ public sealed class RelayServer : IAsyncDisposable
         }
     }
 
+    // ---------- server load (MainWindow shows it to admins) ----------
+
+    /// <summary>Every few seconds, tells each online program what this relay measures.</summary>
+    private async Task SendStatsAsync()
+    {
+        using var timer = new PeriodicTimer(StatsInterval);
+        try
+        {
+            while (await timer.WaitForNextTickAsync(_app.Lifetime.ApplicationStopping))
+            {
+                RelayClient[] online;
+                int sessions;
+                lock (_lock)
+                {
+                    online = _online.Values.ToArray();
+                    sessions = online.Count(c => c.Peer != null) / 2;
+                }
+                // The GC reads the machine's memory load at each collection; a gen-0 one keeps it fresh.
+                GC.Collect(0);
+                var memory = GC.GetGCMemoryInfo();
+                var stats = new JsonObject
+                {
+                    ["type"] = "ServerStats",
+                    ["onlineClients"] = online.Length,
+                    ["activeSessions"] = sessions,
+                    ["memUsedPct"] = memory.TotalAvailableMemoryBytes > 0 ? (int)(100 * memory.MemoryLoadBytes / memory.TotalAvailableMemoryBytes) : 0,
+                };
+                // The one-minute load average where the system gives one; without it the program shows "?".
+                if (File.Exists("/proc/loadavg")
+                    && double.TryParse(File.ReadAllText("/proc/loadavg").Split(' ')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double load))
+                {
+                    stats["cpuLoad1"] = load;
+                }
+                foreach (var client in online)
+                {
+                    await client.SendAsync((JsonObject)stats.DeepClone());
+                }
+            }
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException)
+        {
+        }
+    }
+
     // ---------- WebSocket ----------
 
     private async Task AcceptAsync(HttpContext ctx)
@@ -112,7 +163,8 @@ public sealed class RelayServer : IAsyncDisposable
             ctx.Response.StatusCode = StatusCodes.Status400BadRequest;
             return;
         }
-        var client = new RelayClient(await ctx.WebSockets.AcceptWebSocketAsync());
+        // The link address uses the host that the program reached this relay by.
+        var client = new RelayClient(await ctx.WebSockets.AcceptWebSocketAsync()) { Authority = ctx.Request.Host.HasValue ? ctx.Request.Host.Value : _authority };
         try
         {
             // Stopping the server cancels the receive, which ends every connection.
@@ -153,7 +205,7 @@ public sealed class RelayServer : IAsyncDisposable
         switch (type)
         {
             case "RequestId":
-                await client.SendAsync(new JsonObject { ["type"] = "IdAssigned", ["clientId"] = AssignId(client, (string?)msg["deviceHash"]) });
+                await client.SendAsync(FreePlan(new JsonObject { ["type"] = "IdAssigned", ["clientId"] = AssignId(client, (string?)msg["deviceHash"]) }, 0));
                 break;
             case "Register":
                 await RegisterAsync(client, (string?)msg["clientId"], (string?)msg["deviceHash"]);
@@ -170,6 +222,7 @@ public sealed class RelayServer : IAsyncDisposable
                     if (client.DeviceToken != null)
                     {
                         _emailByToken.Remove(client.DeviceToken);
+                        _deviceByToken.Remove(client.DeviceToken);
                     }
                     client.DeviceToken = null;
                 }
@@ -232,7 +285,7 @@ public sealed class RelayServer : IAsyncDisposable
             }
         }
         return client.SendAsync(error == null
-            ? new JsonObject { ["type"] = "Registered", ["clientId"] = id }
+            ? FreePlan(new JsonObject { ["type"] = "Registered", ["clientId"] = id }, 0)
             : new JsonObject { ["type"] = "Error", ["code"] = error });
     }
 
@@ -335,42 +388,70 @@ public sealed class RelayServer : IAsyncDisposable
 
     // ---------- sign-in stand-in ----------
 
+    /// <summary>A link code for the program's ID, so a reconnect in the meantime keeps it.</summary>
     private Task IssueLinkCodeAsync(RelayClient client)
     {
         string code = RandomNumberGenerator.GetString(LinkCodeChars, 8);
         lock (_lock)
         {
-            _linkCodes[code] = (client, DateTime.UtcNow.AddSeconds(LinkCodeSeconds));
+            if (client.Id == null)
+            {
+                return client.SendAsync(new JsonObject { ["type"] = "Error", ["code"] = "NotIdentified" });
+            }
+            _linkCodes[code] = (client.Id, DateTime.UtcNow.AddSeconds(LinkCodeSeconds));
         }
         return client.SendAsync(new JsonObject
         {
             ["type"] = "LinkCodeIssued",
             ["linkCode"] = code,
-            ["linkUrl"] = $"http://{_authority}/link?code={code}",
+            ["linkUrl"] = $"http://{client.Authority}/link?code={code}",
             ["expiresInSeconds"] = LinkCodeSeconds,
         });
     }
 
     private Task LinkAccountAsync(RelayClient client, string? token)
     {
-        string? email = null;
+        JsonObject reply;
         lock (_lock)
         {
-            if (token != null && _emailByToken.TryGetValue(token, out email))
+            if (token != null && _emailByToken.TryGetValue(token, out var email))
             {
                 client.DeviceToken = token;
+                reply = AccountLinked(email, null);
+            }
+            else
+            {
+                reply = new JsonObject { ["type"] = "AccountUnlinked" };
             }
         }
-        return client.SendAsync(email != null ? AccountLinked(email, null) : new JsonObject { ["type"] = "AccountUnlinked" });
+        return client.SendAsync(reply);
     }
 
-    private static JsonObject AccountLinked(string email, string? token) => new()
+    // Caller holds _lock.
+    private JsonObject AccountLinked(string email, string? token) => FreePlan(new()
     {
         ["type"] = "AccountLinked",
         ["accountEmail"] = email,
         ["displayName"] = email.Split('@')[0],
         ["deviceToken"] = token,
-    };
+        ["isAdmin"] = string.Equals(email, _adminEmail, StringComparison.OrdinalIgnoreCase),
+    }, _emailByToken.Where(t => t.Value == email).Select(t => _deviceByToken.GetValueOrDefault(t.Key)).Distinct().Count());
+
+    /// <summary>
+    /// Adds the free plan's limits to a message; this stand-in has no billing, so no device gets
+    /// another plan. devicesUsed counts the distinct devices linked to the account.
+    /// </summary>
+    private static JsonObject FreePlan(JsonObject msg, int devicesUsed)
+    {
+        msg["tier"] = "free";
+        msg["allowRecording"] = false;
+        msg["maxQuality"] = 70;
+        msg["sessionLimitMinutes"] = 60;
+        msg["maxDistinctDevices"] = 3;
+        msg["deviceWindowDays"] = 30;
+        msg["devicesUsed"] = devicesUsed;
+        return msg;
+    }
 
     // Caller holds _lock.
     private string? AccountOf(RelayClient client) =>
@@ -399,29 +480,45 @@ public sealed class RelayServer : IAsyncDisposable
             + "<button>Link</button></form>");
     }
 
-    /// <summary>Links the device that asked for the code to the account of the email sent.</summary>
+    /// <summary>
+    /// Links the device whose ID asked for the code to the account of the email sent, through the
+    /// connection that holds that ID now.
+    /// </summary>
     private async Task LinkSubmitAsync(HttpContext ctx)
     {
         var form = await ctx.Request.ReadFormAsync();
         string code = form["code"].ToString();
         string email = form["email"].ToString().Trim();
         RelayClient? client = null;
+        JsonObject? linked = null;
+        bool known = false;
         string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         lock (_lock)
         {
-            if (email.Length > 0 && _linkCodes.Remove(code, out var pending) && pending.Expires > DateTime.UtcNow)
+            if (email.Length > 0 && _linkCodes.TryGetValue(code, out var pending) && pending.Expires > DateTime.UtcNow)
             {
-                client = pending.Client;
-                _emailByToken[token] = email;
-                client.DeviceToken = token;
+                known = true;
+                if (_online.TryGetValue(pending.Id, out client))
+                {
+                    _linkCodes.Remove(code);
+                    _emailByToken[token] = email;
+                    _deviceByToken[token] = _deviceById.GetValueOrDefault(pending.Id);
+                    client.DeviceToken = token;
+                    linked = AccountLinked(email, token);
+                }
             }
         }
-        if (client == null)
+        if (!known)
         {
             await WritePageAsync(ctx, "<p>This link code is unknown or has expired.</p>");
             return;
         }
-        await client.SendAsync(AccountLinked(email, token));
+        if (client == null || linked == null)
+        {
+            await WritePageAsync(ctx, "<p>The device is not connected to the relay. Send this form again once it is.</p>");
+            return;
+        }
+        await client.SendAsync(linked);
         await WritePageAsync(ctx, $"<p>The device is now linked to {WebUtility.HtmlEncode(email)}. You can close this page.</p>");
     }
 

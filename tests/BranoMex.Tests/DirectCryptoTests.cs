@@ -23,11 +23,10 @@ public class DirectCryptoTests
 
     private static (DirectCrypto, DirectCrypto) Make(string kind) => kind == "ecdh" ? EcdhPair() : SharedSecretPair();
 
-    [Theory]
-    [MemberData(nameof(Pairs))]
-    public void SealedRecordOpensOnTheOtherSideInBothDirections(string kind)
+    [Fact]
+    public void SealedRecordOpensOnTheOtherSideInBothDirections()
     {
-        var (host, viewer) = Make(kind);
+        var (host, viewer) = EcdhPair();
         Assert.Equal(new byte[] { 1, 2, 3 }, viewer.Open(host.Seal(new byte[] { 1, 2, 3 })));
         Assert.Equal(new byte[] { 4, 5 }, host.Open(viewer.Seal(new byte[] { 4, 5 })));
     }

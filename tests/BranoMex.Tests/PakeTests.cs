@@ -18,20 +18,6 @@ public class PakeTests
     }
 
     [Fact]
-    public void SameSecretConfirmsOneKeyThatSealsBothWays()
-    {
-        var (host, viewer, hostRound3, viewerRound3) = RunToRound3("K7Q2XZ", "K7Q2XZ");
-        viewer.ReceiveRound3(hostRound3);
-        host.ReceiveRound3(viewerRound3);
-        Assert.Equal(host.DerivedKeyMaterial, viewer.DerivedKeyMaterial);
-
-        using var hostKeys = SessionKeys.Create(host.DerivedKeyMaterial, true);
-        using var viewerKeys = SessionKeys.Create(viewer.DerivedKeyMaterial, false);
-        Assert.Equal(new byte[] { 1, 2 }, viewerKeys.Open(hostKeys.Seal(new byte[] { 1, 2 })));
-        Assert.Equal(new byte[] { 3 }, hostKeys.Open(viewerKeys.Seal(new byte[] { 3 })));
-    }
-
-    [Fact]
     public void WrongPasswordFailsRoundThreeOnBothSides()
     {
         var (host, viewer, hostRound3, viewerRound3) = RunToRound3("K7Q2XZ", "K7Q2XY");

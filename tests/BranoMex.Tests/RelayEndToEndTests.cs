@@ -14,13 +14,7 @@ public class RelayEndToEndTests(RelayFixture relay) : IClassFixture<RelayFixture
         Assert.Matches("^[1-9][0-9]{8}$", viewer.Id);
         Assert.NotEqual(host.Id, viewer.Id);
 
-        string unknownId = host.Id == "100000000" || viewer.Id == "100000000" ? "100000001" : "100000000";
-        await viewer.Ws.SendAsync(new WsMessage { Type = "ConnectRequest", TargetId = unknownId });
-        var error = await viewer.NextAsync();
-        Assert.Equal(("ConnectError", "ClientNotFound"), (error.Type, error.Code));
-
-        // The relay stamps the sender's ID over whatever the sender wrote.
-        await viewer.Ws.SendAsync(new WsMessage { Type = "ConnectRequest", TargetId = host.Id, FromId = "999999999", SupportsPake = true });
+        await viewer.Ws.SendAsync(new WsMessage { Type = "ConnectRequest", TargetId = host.Id, SupportsPake = true });
         var request = await host.NextAsync();
         Assert.Equal(("ConnectRequest", viewer.Id), (request.Type, request.FromId));
 

@@ -40,14 +40,17 @@ public sealed class RelayPeer : IAsyncDisposable
         return peer;
     }
 
-    /// <summary>The next message of one of these types, others skipped; with no types, the next message.</summary>
+    /// <summary>
+    /// The next message of one of these types, others skipped; with no types, the next message
+    /// other than the relay's periodic ServerStats.
+    /// </summary>
     public async Task<WsMessage> NextAsync(params string[] types)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         while (true)
         {
             var message = await _messages.Reader.ReadAsync(timeout.Token);
-            if (types.Length == 0 || types.Contains(message.Type)) return message;
+            if (types.Length == 0 ? message.Type != "ServerStats" : types.Contains(message.Type)) return message;
         }
     }
 
