@@ -28,8 +28,8 @@ public sealed class RelayServer : IAsyncDisposable
     private readonly Dictionary<string, string?> _deviceById = new();
     private readonly Dictionary<string, RelayClient> _online = new();
     private readonly Dictionary<string, (string Id, DateTime Expires)> _linkCodes = new();
-    private readonly Dictionary<string, string> _emailByToken = new();
-    private readonly Dictionary<string, string?> _deviceByToken = new();
+    // Each device token's account and the device (hash) it was issued to.
+    private readonly Dictionary<string, (string Email, string? Device)> _linkByToken = new();
     private readonly Dictionary<string, JsonNode?> _contactsByEmail = new();
     private readonly WebApplication _app;
     private readonly UdpClient _udp;
@@ -145,7 +145,7 @@ public sealed class RelayServer : IAsyncDisposable
                 }
                 foreach (var client in online)
                 {
-                    await client.SendAsync((JsonObject)stats.DeepClone());
+                    await client.SendAsync(stats);
                 }
             }
         }
@@ -221,8 +221,7 @@ public sealed class RelayServer : IAsyncDisposable
                 {
                     if (client.DeviceToken != null)
                     {
-                        _emailByToken.Remove(client.DeviceToken);
-                        _deviceByToken.Remove(client.DeviceToken);
+                        _linkByToken.Remove(client.DeviceToken);
                     }
                     client.DeviceToken = null;
                 }
@@ -414,10 +413,10 @@ public sealed class RelayServer : IAsyncDisposable
         JsonObject reply;
         lock (_lock)
         {
-            if (token != null && _emailByToken.TryGetValue(token, out var email))
+            if (token != null && _linkByToken.TryGetValue(token, out var link))
             {
                 client.DeviceToken = token;
-                reply = AccountLinked(email, null);
+                reply = AccountLinked(link.Email, null);
             }
             else
             {
@@ -435,7 +434,7 @@ public sealed class RelayServer : IAsyncDisposable
         ["displayName"] = email.Split('@')[0],
         ["deviceToken"] = token,
         ["isAdmin"] = string.Equals(email, _adminEmail, StringComparison.OrdinalIgnoreCase),
-    }, _emailByToken.Where(t => t.Value == email).Select(t => _deviceByToken.GetValueOrDefault(t.Key)).Distinct().Count());
+    }, _linkByToken.Values.Where(l => l.Email == email).Select(l => l.Device).Distinct().Count());
 
     /// <summary>
     /// Adds the free plan's limits to a message; this stand-in has no billing, so no device gets
@@ -455,7 +454,7 @@ public sealed class RelayServer : IAsyncDisposable
 
     // Caller holds _lock.
     private string? AccountOf(RelayClient client) =>
-        client.DeviceToken != null && _emailByToken.TryGetValue(client.DeviceToken, out var email) ? email : null;
+        client.DeviceToken != null && _linkByToken.TryGetValue(client.DeviceToken, out var link) ? link.Email : null;
 
     private async Task SendContactsAsync(RelayClient client)
     {
@@ -501,8 +500,7 @@ public sealed class RelayServer : IAsyncDisposable
                 if (_online.TryGetValue(pending.Id, out client))
                 {
                     _linkCodes.Remove(code);
-                    _emailByToken[token] = email;
-                    _deviceByToken[token] = _deviceById.GetValueOrDefault(pending.Id);
+                    _linkByToken[token] = (email, _deviceById.GetValueOrDefault(pending.Id));
                     client.DeviceToken = token;
                     linked = AccountLinked(email, token);
                 }
@@ -527,7 +525,7 @@ public sealed class RelayServer : IAsyncDisposable
         string?[] emails;
         lock (_lock)
         {
-            emails = _emailByToken.Values.Distinct().Select(WebUtility.HtmlEncode).ToArray();
+            emails = _linkByToken.Values.Select(l => l.Email).Distinct().Select(WebUtility.HtmlEncode).ToArray();
         }
         string account = emails.Length == 0 ? "No account is linked." : "Linked account: " + string.Join(", ", emails);
         return WritePageAsync(ctx, $"<h1>Dashboard</h1><p>{account}</p><p>Subscriptions are not available on this relay stand-in.</p>");
