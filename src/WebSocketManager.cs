@@ -97,9 +97,13 @@ namespace BranoMex
         }
 
         // Binary frames are sealed only when exactly one sealed session exists; ambiguous cases fail closed.
-        private DirectCrypto SoleCrypto()
+        private DirectCrypto SoleCrypto(out bool ambiguous)
         {
-            lock (_e2eLock) return _e2e.Count == 1 ? _e2e.Values.First() : null;
+            lock (_e2eLock)
+            {
+                ambiguous = _e2e.Count > 1;
+                return _e2e.Count == 1 ? _e2e.Values.First() : null;
+            }
         }
 
         /// <summary>
@@ -201,9 +205,11 @@ namespace BranoMex
             if (socket.State != WebSocketState.Open)
                 return;
 
-            // Binary frames carry no peer id. They are sealed only when exactly one session is
-            // installed; otherwise the payload goes out as given.
-            var crypto = SoleCrypto();
+            // Binary frames carry no peer id. They are sealed when exactly one session is installed
+            // and dropped when several are; with none, the payload goes out as given.
+            var crypto = SoleCrypto(out var ambiguous);
+            if (ambiguous)
+                return;
             if (crypto != null)
             {
                 // Sealed binary frame: [0xE2][seal(inner frame)]. The receive
@@ -297,9 +303,11 @@ namespace BranoMex
                             // the underlying array can be larger. Each message gets a fresh
                             // stream, so this array is not overwritten by the next receive.
                             var payload = new ReadOnlyMemory<byte>(ms.GetBuffer(), 0, (int)ms.Length);
-                            // Binary frames arrive with no peer id: sealed mode
-                            // means exactly one session, so that session opens.
-                            var crypto = SoleCrypto();
+                            // Binary frames arrive with no peer id: with exactly one session, that
+                            // session opens; with several, no session can be told, so the frame is
+                            // dropped.
+                            var crypto = SoleCrypto(out var ambiguous);
+                            if (ambiguous) continue;
                             if (crypto != null)
                             {
                                 // While a session exists, unmarked frames are never delivered, so

@@ -12,7 +12,7 @@ namespace BranoMex.Services
     /// <remarks>
     /// Both ends hold the same key. Every nonce starts with the sender's direction
     /// byte, followed by a random per-instance salt and the sender's record counter,
-    /// so the two directions never seal with the same nonce.
+    /// which starts at a random value, so the two directions never seal with the same nonce.
     /// </remarks>
     public sealed class DirectCrypto : IDisposable
     {
@@ -89,6 +89,7 @@ namespace BranoMex.Services
         private readonly object _sealLock = new();
         private long _counter;              // sender: strictly increasing; nonce bytes 4..11
         private readonly byte[] _salt;      // nonce bytes 1..3 — fixed for this instance's lifetime
+        private byte[]? _peerSalt;          // nonce bytes 1..3 of the first record opened
         private bool _disposed;
 
         private DirectCrypto(byte[] key, byte direction)
@@ -98,11 +99,12 @@ namespace BranoMex.Services
             _sealAes = new AesGcm(key, TagSize);
             _openAes = new AesGcm(key, TagSize);
             _direction = direction;
-            // The salt is random per instance, so a new instance on the same key does not repeat
-            // an earlier one's nonces when its counter restarts at zero, unless the 3-byte salts
-            // collide.
+            // The salt and the counter's start are random per instance (86 bits together), so a
+            // new instance on the same key does not repeat an earlier one's nonces. The start is
+            // below 2^62, so the counter never turns negative.
             _salt = new byte[3];
             RandomNumberGenerator.Fill(_salt);
+            _counter = BinaryPrimitives.ReadInt64LittleEndian(RandomNumberGenerator.GetBytes(8)) >>> 2;
         }
 
         /// <summary>
@@ -123,7 +125,7 @@ namespace BranoMex.Services
             lock (_sealLock)
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);
-                // Post-increment, so the first record uses counter 0. Open rejects negative
+                // Post-increment, so the first record uses the random start. Open rejects negative
                 // counters.
                 BinaryPrimitives.WriteInt64LittleEndian(nonce.Slice(4, 8), _counter++);
 
@@ -168,12 +170,16 @@ namespace BranoMex.Services
             lock (_openLock)
             {
                 if (_disposed) return null;
+                // The first authentic record pins the peer's salt, so records of another instance
+                // on the same key, such as an earlier session's, are refused.
+                if (_peerSalt != null && !nonce.Slice(1, 3).SequenceEqual(_peerSalt)) return null;
                 // Freshness is checked before decrypting but marked only after the tag verifies,
                 // so a forged record cannot use up a counter.
                 if (!ReplayFresh(counter)) return null;
                 try { _openAes.Decrypt(nonce, cipher, tag, plain); }
                 catch (CryptographicException) { return null; }
                 MarkSeen(counter);
+                _peerSalt ??= nonce.Slice(1, 3).ToArray();
             }
             return plain;
         }

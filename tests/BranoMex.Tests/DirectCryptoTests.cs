@@ -45,4 +45,25 @@ public class DirectCryptoTests
         Assert.Null(viewer.Open(flipped));
         Assert.Null(viewer.Open(new byte[DirectCrypto.Overhead - 1]));
     }
+
+    [Fact]
+    public void SessionsFromOneSecretNeitherRepeatNoncesNorTakeEachOthersRecords()
+    {
+        var secret = new byte[32];
+        Random.Shared.NextBytes(secret);
+        // 20,000 sessions: with only the 3-byte salt to tell them apart, two would share a nonce.
+        var nonces = new HashSet<string>();
+        for (int i = 0; i < 20000; i++)
+        {
+            using var session = DirectCrypto.FromSharedSecret(secret, 1, "test");
+            Assert.True(nonces.Add(Convert.ToHexString(session.Seal(new byte[1]), 0, DirectCrypto.NonceSize)));
+        }
+
+        var earlier = DirectCrypto.FromSharedSecret(secret, 1, "test");
+        var captured = new[] { earlier.Seal(new byte[] { 1 }), earlier.Seal(new byte[] { 2 }) };
+        var host = DirectCrypto.FromSharedSecret(secret, 1, "test");
+        var viewer = DirectCrypto.FromSharedSecret(secret, 0, "test");
+        Assert.NotNull(viewer.Open(host.Seal(new byte[] { 3 })));
+        Assert.All(captured, record => Assert.Null(viewer.Open(record)));
+    }
 }

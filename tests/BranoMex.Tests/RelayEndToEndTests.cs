@@ -1,3 +1,4 @@
+using System.Threading.Channels;
 using BranoMex.Models;
 using BranoMex.Services;
 
@@ -47,10 +48,28 @@ public class RelayEndToEndTests(RelayFixture relay) : IClassFixture<RelayFixture
         var chat = await host.NextAsync();
         Assert.Equal(("ChatMessage", "hi", viewer.Id), (chat.Type, chat.ChatText, chat.FromId));
         // The session's binary frames go sealed.
-        var frame = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
-        viewer.Ws.BinaryReceived += (_, b) => frame.TrySetResult(b.ToArray());
+        var frames = Channel.CreateUnbounded<byte[]>();
+        viewer.Ws.BinaryReceived += (_, b) => frames.Writer.TryWrite(b.ToArray());
         await host.Ws.SendBinaryAsync(new byte[] { 1, 2, 3 });
-        Assert.Equal(new byte[] { 1, 2, 3 }, await frame.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(new byte[] { 1, 2, 3 }, await frames.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+
+        // A binary frame names no peer: beside a second session it is neither sent nor taken in.
+        async Task BinaryThenPing(byte value)
+        {
+            await host.Ws.SendBinaryAsync(new byte[] { value });
+            await host.Ws.SendAsync(new WsMessage { Type = "SessionPing", TargetId = viewer.Id });
+            Assert.Equal("SessionPing", (await viewer.NextAsync()).Type);
+        }
+        host.Ws.SetSessionCrypto("100000001", SessionKeys.Create(new byte[32], true));
+        viewer.Ws.ClearSessionCrypto(host.Id);
+        await BinaryThenPing(4);
+        host.Ws.ClearSessionCrypto("100000001");
+        viewer.Ws.SetSessionCrypto(host.Id, SessionKeys.Create(viewerPake.DerivedKeyMaterial, false));
+        viewer.Ws.SetSessionCrypto("100000001", SessionKeys.Create(new byte[32], false));
+        await BinaryThenPing(5);
+        viewer.Ws.ClearSessionCrypto("100000001");
+        await BinaryThenPing(6);
+        Assert.Equal(new byte[] { 6 }, await frames.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
 
         // A plain ChatMessage from the peer is dropped; the SessionPing after it, allowed plain, arrives.
         host.Ws.ClearSessionCrypto(viewer.Id);
