@@ -402,6 +402,7 @@ public partial class ViewerWindow : Window
             _ = Dispatcher.BeginInvoke(DrainPending);
     }
 
+    /// <summary>Callers hold _frameLock, which guards the throttle's timestamp.</summary>
     private void RequestKeyframeIfDue()
     {
         var now = DateTime.UtcNow;
@@ -590,8 +591,10 @@ public partial class ViewerWindow : Window
         try { _h264Decoder?.Flush(); }
         catch (Exception ex) { DebugLog.Write("Codec", $"H264 Flush threw: {ex.GetType().Name} {ex.Message}"); }
         lock (_frameLock)
+        {
             _h264NeedsSync = true;
-        RequestKeyframeIfDue();
+            RequestKeyframeIfDue();
+        }
     }
 
     private static bool IsSyncPoint(RenderKind k) => k is RenderKind.JpegKeyframe or RenderKind.H264Key;

@@ -135,8 +135,9 @@ public sealed class CanvasRecorder : IDisposable
         {
             DebugLog.Write("Recording", $"canvas recording failed: {ex.GetType().Name} {ex.Message}");
             Failed?.Invoke(Localization.Instance.T("Recording_Error_WriteFailed"));
-            // Makes Submit return false and IsRecording report false after a failure.
-            _queue = null;
+            // Makes Submit return false and IsRecording report false after a failure. A later
+            // Begin's queue, which replaced this worker's after a timed-out Stop, stays.
+            Interlocked.CompareExchange(ref _queue, null, queue);
             // Closing the queue makes later TryAdd calls throw, so they are refused. Stop may
             // already have disposed it.
             try { queue.CompleteAdding(); } catch (ObjectDisposedException) { }
@@ -160,30 +161,40 @@ public sealed class CanvasRecorder : IDisposable
         // Pozwala sink writerowi użyć sprzętowego kodera, jeśli jest dostępny.
         attributes.Set(SinkWriterAttributeKeys.ReadwriteEnableHardwareTransforms, true);
         var writer = MediaFactory.MFCreateSinkWriterFromURL(OutputPath, null, attributes);
-        using var output = MediaFactory.MFCreateMediaType();
-        output.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-        output.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
-        output.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)BitrateFor(width, height));
-        output.Set(MediaTypeAttributeKeys.FrameSize, PackSize(width, height));
-        output.Set(MediaTypeAttributeKeys.FrameRate, PackSize(FramesPerSecond, 1));
-        output.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
-        output.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackSize(1, 1));
-        stream = writer.AddStream(output);
+        try
+        {
+            using var output = MediaFactory.MFCreateMediaType();
+            output.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
+            output.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
+            output.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)BitrateFor(width, height));
+            output.Set(MediaTypeAttributeKeys.FrameSize, PackSize(width, height));
+            output.Set(MediaTypeAttributeKeys.FrameRate, PackSize(FramesPerSecond, 1));
+            output.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
+            output.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackSize(1, 1));
+            stream = writer.AddStream(output);
 
-        using var input = MediaFactory.MFCreateMediaType();
-        input.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-        input.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
-        input.Set(MediaTypeAttributeKeys.FrameSize, PackSize(width, height));
-        input.Set(MediaTypeAttributeKeys.FrameRate, PackSize(FramesPerSecond, 1));
-        input.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
-        input.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackSize(1, 1));
-        // Input is RGB32, which is BGRA byte order in memory; the sink writer must bridge it to
-        // the H.264 output type.
-        writer.SetInputMediaType(stream, input, null);
-        // Must follow all AddStream and SetInputMediaType calls.
-        writer.BeginWriting();
-        DebugLog.Write("Recording", $"canvas recording to {OutputPath} at {width}x{height}");
-        return writer;
+            using var input = MediaFactory.MFCreateMediaType();
+            input.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
+            input.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
+            input.Set(MediaTypeAttributeKeys.FrameSize, PackSize(width, height));
+            input.Set(MediaTypeAttributeKeys.FrameRate, PackSize(FramesPerSecond, 1));
+            input.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
+            input.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackSize(1, 1));
+            // Input is RGB32, which is BGRA byte order in memory; the sink writer must bridge it to
+            // the H.264 output type.
+            writer.SetInputMediaType(stream, input, null);
+            // Must follow all AddStream and SetInputMediaType calls.
+            writer.BeginWriting();
+            DebugLog.Write("Recording", $"canvas recording to {OutputPath} at {width}x{height}");
+            return writer;
+        }
+        catch
+        {
+            // A writer that could not start is released, so its file and COM object do not stay
+            // open.
+            writer.Dispose();
+            throw;
+        }
     }
 
     private static void Write(IMFSinkWriter writer, int stream, Picture picture, long sampleTime100ns)

@@ -246,11 +246,13 @@ public sealed class CapturePipeline
     {
         switch (videoCodecPin)
         {
+            // A pinned H.264 variant that is not allowed falls back to JPEG, like the Auto order.
             case "JPEG":
+            case "MF-HW" or "MF-SW" when !_h264Allowed:
                 return _encoder is JpegDeltaEncoder ? null : new JpegDeltaEncoder();
             case "MF-HW":
-                // A pinned H.264 variant that is not allowed or not available returns null, so the
-                // current encoder, whichever it is, stays.
+                // A pinned H.264 variant that is not available returns null, so the current
+                // encoder, whichever it is, stays.
                 return _h264Allowed && probe.HardwareH264Encode ? new H264Encoder(preferHardware: true) : null;
             case "MF-SW":
                 return _h264Allowed && probe.SoftwareH264Encode ? new H264Encoder(preferHardware: false) : null;

@@ -319,7 +319,11 @@ namespace BranoMex.Services.Capture
             }
             catch
             {
+                // A failed copy (a removed device, for example) counts as a loss, so the next call
+                // re-initialises instead of failing silently.
+                resource?.Dispose();
                 try { Release(); } catch { }
+                MarkLost();
                 return false;
             }
         }

@@ -14,7 +14,8 @@ public sealed class SessionRecorder : System.IDisposable
     private int _videoStreamIndex = -1;
     private bool _started;
     /// <summary>
-    /// -1 means no sample has been written yet, and the first sample written sets the origin.
+    /// -1 means no sample has been written yet. The first keyframe sets the origin, which the
+    /// config sample written ahead of it shares.
     /// </summary>
     private long _firstTimestamp100ns = -1L;
     /// <summary>
@@ -66,6 +67,7 @@ public sealed class SessionRecorder : System.IDisposable
             // applied to the file.
             _width = width;
             _height = height;
+            _firstTimestamp100ns = timestamp100ns;
             if (!TryStartWriter())
             {
                 return;
