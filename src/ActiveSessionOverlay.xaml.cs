@@ -218,16 +218,22 @@ public partial class ActiveSessionOverlay : Window
         // The fallback rectangle is used when no primary screen is reported. The card sits 12
         // units below the top of the working area.
         var screen = Screen.PrimaryScreen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
-        Left = screen.Left + (screen.Width - ActualWidth) / 2;
-        Top = screen.Top + 12;
+        // The working area is in screen pixels, Left and Top in device-independent units.
+        var dpi = VisualTreeHelper.GetDpi(this);
+        Left = screen.Left / dpi.DpiScaleX + (screen.Width / dpi.DpiScaleX - ActualWidth) / 2;
+        Top = screen.Top / dpi.DpiScaleY + 12;
     }
 
     private void ClampToScreen()
     {
         // The screen is chosen by the card's top-left corner. Math.Max keeps the upper bound at or
         // above the lower one when the card is larger than the screen, since Math.Clamp throws if
-        // min > max.
-        var screen = Screen.FromPoint(new System.Drawing.Point((int)Left, (int)Top)).WorkingArea;
+        // min > max. Screen works in pixels, the window in device-independent units.
+        var dpi = VisualTreeHelper.GetDpi(this);
+        var pixels = Screen.FromPoint(new System.Drawing.Point(
+            (int)(Left * dpi.DpiScaleX), (int)(Top * dpi.DpiScaleY))).WorkingArea;
+        var screen = new Rect(pixels.Left / dpi.DpiScaleX, pixels.Top / dpi.DpiScaleY,
+            pixels.Width / dpi.DpiScaleX, pixels.Height / dpi.DpiScaleY);
         Left = Math.Clamp(Left, screen.Left, Math.Max(screen.Left, screen.Right - ActualWidth));
         Top = Math.Clamp(Top, screen.Top, Math.Max(screen.Top, screen.Bottom - ActualHeight));
     }

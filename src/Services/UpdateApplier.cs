@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -80,17 +81,49 @@ public static class UpdateApplier
 		Directory.CreateDirectory(target);
 		foreach (var dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
 			Directory.CreateDirectory(Path.Combine(target, Path.GetRelativePath(source, dir)));
-		foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+		// Each target file is copied aside before it is replaced, so a copy that fails part-way
+		// puts back the files already replaced and removes the ones added: the old version stays
+		// whole.
+		var backupDir = Path.Combine(Path.GetTempPath(), "BranoMex-update-" + Guid.NewGuid().ToString("N"));
+		var copied = new List<(string Destination, string? Backup)>();
+		try
 		{
-			var destination = Path.Combine(target, Path.GetRelativePath(source, file));
-			CopyWithRetry(file, destination);
+			foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+			{
+				var destination = Path.Combine(target, Path.GetRelativePath(source, file));
+				string? backup = null;
+				if (File.Exists(destination))
+				{
+					backup = Path.Combine(backupDir, Path.GetRelativePath(source, file));
+					Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
+					File.Copy(destination, backup);
+				}
+				CopyWithRetry(file, destination);
+				copied.Add((destination, backup));
+			}
 		}
+		catch
+		{
+			Log($"copy failed; restoring the {copied.Count} files already copied from {backupDir}");
+			foreach (var (destination, backup) in copied)
+			{
+				if (backup != null)
+					CopyWithRetry(backup, destination);
+				else
+					File.Delete(destination);
+			}
+			// Reached once every file is back; a failed restore leaves the copies aside for the user.
+			try { Directory.Delete(backupDir, recursive: true); } catch { }
+			throw;
+		}
+		try { Directory.Delete(backupDir, recursive: true); } catch { }
 	}
 
 	private static void CopyWithRetry(string source, string destination)
 	{
 		// 11 tries with 500 ms between them waits up to 5 s per file. The last failure is not
-		// caught and aborts the update, and other exception types abort at once.
+		// caught and aborts the update (CopyDirectory then puts the old files back), and other
+		// exception types abort at once.
 		const int attempts = 11;
 		for (var i = 0; i < attempts; i++)
 		{
