@@ -90,11 +90,12 @@ public static class UpdateApplier
 		{
 			foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
 			{
-				var destination = Path.Combine(target, Path.GetRelativePath(source, file));
+				var relative = Path.GetRelativePath(source, file);
+				var destination = Path.Combine(target, relative);
 				string? backup = null;
 				if (File.Exists(destination))
 				{
-					backup = Path.Combine(backupDir, Path.GetRelativePath(source, file));
+					backup = Path.Combine(backupDir, relative);
 					Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
 					File.Copy(destination, backup);
 				}

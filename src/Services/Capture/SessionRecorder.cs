@@ -14,8 +14,7 @@ public sealed class SessionRecorder : System.IDisposable
     private int _videoStreamIndex = -1;
     private bool _started;
     /// <summary>
-    /// -1 means no sample has been written yet. The first keyframe sets the origin, which the
-    /// config sample written ahead of it shares.
+    /// -1 means no sample has been written yet, and the first sample written sets the origin.
     /// </summary>
     private long _firstTimestamp100ns = -1L;
     /// <summary>
@@ -67,8 +66,7 @@ public sealed class SessionRecorder : System.IDisposable
             // applied to the file.
             _width = width;
             _height = height;
-            _firstTimestamp100ns = timestamp100ns;
-            if (!TryStartWriter())
+            if (!TryStartWriter(timestamp100ns))
             {
                 return;
             }
@@ -78,7 +76,7 @@ public sealed class SessionRecorder : System.IDisposable
         WriteSample(annexBUnit, timestamp100ns);
     }
 
-    private bool TryStartWriter()
+    private bool TryStartWriter(long keyframeTimestamp100ns)
     {
         if (_pendingConfig == null || OutputPath == null)
         {
@@ -110,8 +108,9 @@ public sealed class SessionRecorder : System.IDisposable
             _writer.SetInputMediaType(_videoStreamIndex, outputType, null);
             _writer.BeginWriting();
 
-            // Write the pending SPS/PPS as the first sample, ahead of the first keyframe.
-            WriteSample(_pendingConfig, 0);
+            // Write the pending SPS/PPS as the first sample, ahead of the first keyframe and at
+            // its time, so the keyframe's time is the file's origin.
+            WriteSample(_pendingConfig, keyframeTimestamp100ns);
             return true;
         }
         catch (System.Exception ex)
