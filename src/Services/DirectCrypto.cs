@@ -60,9 +60,9 @@ namespace BranoMex.Services
                 // Wipe the raw agreement, and then the key, as soon as the ciphers have been built
                 // from them.
                 CryptographicOperations.ZeroMemory(shared);
-                var out_ = new DirectCrypto(key, sendDirection);
+                var crypto = new DirectCrypto(key, sendDirection);
                 CryptographicOperations.ZeroMemory(key);
-                return out_;
+                return crypto;
             }
             catch { return null; }
         }
