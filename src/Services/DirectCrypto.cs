@@ -161,7 +161,7 @@ namespace BranoMex.Services
 
             // The counter is part of the nonce, so tampering with it fails authentication.
             long counter = BinaryPrimitives.ReadInt64LittleEndian(nonce.Slice(4, 8));
-            // Seal starts at zero and only increases, so it never produces a negative counter.
+            // Seal starts below 2^62 and only increases, so it never produces a negative counter.
             if (counter < 0) return null;
 
             var plain = new byte[cipher.Length];
