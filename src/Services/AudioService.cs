@@ -160,8 +160,8 @@ namespace BranoMex.Services
                 short v = outSamples[i];
                 // PCM is written little-endian right after the 12-byte header. For 320 samples
                 // that is 640 payload bytes and 652 bytes in total.
-                buf[12 + i * 2] = (byte)(v & 0xFF);
-                buf[12 + i * 2 + 1] = (byte)((v >> 8) & 0xFF);
+                buf[BinaryProtocol.HeaderSize + i * 2] = (byte)(v & 0xFF);
+                buf[BinaryProtocol.HeaderSize + i * 2 + 1] = (byte)((v >> 8) & 0xFF);
             }
             // Fire-and-forget send. SendAndReturnAsync returns buf to the pool, so it must not be
             // touched after this call.
@@ -202,7 +202,7 @@ namespace BranoMex.Services
                         int total = BinaryProtocol.HeaderSize + opusLen;
                         byte[] buf = ArrayPool<byte>.Shared.Rent(total);
                         BinaryProtocol.WriteHeader(buf, BinaryProtocol.Kind.OpusAudio, _sampleRate, 0);
-                        Buffer.BlockCopy(opusBuf, 0, buf, 12, opusLen);
+                        Buffer.BlockCopy(opusBuf, 0, buf, BinaryProtocol.HeaderSize, opusLen);
                         _ = SendAndReturnAsync(buf, total);
                     }
                 }
