@@ -22,14 +22,14 @@ namespace BranoMex.Services
         private WasapiLoopbackCapture? _capture;
         private double _resamplePos;
 
-        // ---- Opus output (controller) ----
+        // ---- Opus output (controlled PC) ----
         private IOpusEncoder? _opusEncoder;
         private int _opusFrameSamples;
         private readonly List<short> _opusFrameBuffer = new();
 
         public bool UseOpus { get; set; } = false;
 
-        // ---- Playback (controlled PC) ----
+        // ---- Playback (controller) ----
         private BufferedWaveProvider? _playBuffer;
         private WaveOutEvent? _player;
         private int _playSampleRate;
