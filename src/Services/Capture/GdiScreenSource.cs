@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace BranoMex.Services.Capture;
 
 /// <summary>
-/// PR-040 fallback path: BitBlt from the monitor bounds into a reused
+/// Fallback path: BitBlt from the monitor bounds into a reused
 /// Bitmap.
 ///
 /// Ownership: the returned bitmap stays valid until the next acquire.
@@ -13,9 +13,9 @@ namespace BranoMex.Services.Capture;
 /// </summary>
 public sealed class GdiScreenSource : IScreenSource
 {
-    // PR-044: monitor index for the picker.
+    // Monitor index for the picker.
     public int MonitorIndex { get; set; } = -1;
-    // PR-045: exposes the bitmap to the pipeline.
+    // Exposes the bitmap to the pipeline.
     public Bitmap? Bitmap => _bitmap;
 
     private Bitmap? _bitmap;
@@ -68,7 +68,7 @@ public sealed class GdiScreenSource : IScreenSource
         return true;
     }
 
-    // PR-056: GDI capture state is plain memory — nothing to hold or release.
+    // GDI capture state is plain memory — nothing to hold or release.
     public void Release() { }
 
     /// <summary>

@@ -7,7 +7,7 @@ using SharpGen.Runtime;
 namespace BranoMex.Services.Capture;
 
 /// <summary>
-/// PR-069: Media Foundation H.264 decoder (wire frames are Annex-B
+/// Media Foundation H.264 decoder (wire frames are Annex-B
 /// NAL units). Windows-only. Decodes to NV12 and converts to BGRA.
 /// </summary>
 public sealed class H264Decoder : IH264Decoder
@@ -29,7 +29,7 @@ public sealed class H264Decoder : IH264Decoder
     /// </summary>
     private static bool _mfStarted;
 
-    // PR-104: verbose diagnostics so a dark viewer explains itself.
+    // Verbose diagnostics so a dark viewer explains itself.
     public static Action<string>? Diagnostics;
 
     /// <summary>
@@ -145,7 +145,7 @@ public sealed class H264Decoder : IH264Decoder
         // type.
         SelectOutputType();
 
-        // PR-111: low-latency mode (AVLowLatencyMode=1) emits output per
+        // Low-latency mode (AVLowLatencyMode=1) emits output per
         // input instead of holding samples back. Failure = param
         // unsupported; decode just keeps default behavior.
         try
@@ -431,7 +431,7 @@ public sealed class H264Decoder : IH264Decoder
 
     public void Flush()
     {
-        // PR-069 review: drop H264 reference state at layout seams so the
+        // Drop H264 reference state at layout seams so the
         // first post-seam frame can't decode against pre-seam frames.
         try
         {
