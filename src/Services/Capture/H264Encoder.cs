@@ -142,10 +142,10 @@ public sealed class H264Encoder : IFrameEncoder
                 var request = new EncodeRequest(50, false, i == 0);
                 var encFrame = new CapturedFrame { Width = 64, Height = 64, Pixels = bgra, WasResize = i == 0 };
                 var pooled = probe.Encode(in encFrame, in request, out var length, out _);
-                if (length > 12) // strip the 12-byte packet header
+                if (length > BinaryProtocol.HeaderSize) // strip the 12-byte packet header
                 {
-                    var data = new byte[length - 12];
-                    Buffer.BlockCopy(pooled, 12, data, 0, data.Length);
+                    var data = new byte[length - BinaryProtocol.HeaderSize];
+                    Buffer.BlockCopy(pooled, BinaryProtocol.HeaderSize, data, 0, data.Length);
                     samples.Add(data);
                 }
                 if (length > 0)
@@ -242,10 +242,10 @@ public sealed class H264Encoder : IFrameEncoder
         var kind = isKeyframe ? BinaryProtocol.Kind.H264Key : BinaryProtocol.Kind.H264Delta;
         // The rented array may be longer than length; callers return it to ArrayPool<byte>.Shared,
         // as the probes do.
-        var packet = ArrayPool<byte>.Shared.Rent(12 + data.Length);
+        var packet = ArrayPool<byte>.Shared.Rent(BinaryProtocol.HeaderSize + data.Length);
         BinaryProtocol.WriteHeader(packet, kind, w, h);
-        Buffer.BlockCopy(data, 0, packet, 12, data.Length);
-        length = 12 + data.Length;
+        Buffer.BlockCopy(data, 0, packet, BinaryProtocol.HeaderSize, data.Length);
+        length = BinaryProtocol.HeaderSize + data.Length;
         wasKeyframe = isKeyframe;
         LastFrameTiming = (timingSettingsMs, sw.Elapsed.TotalMilliseconds - timingSettingsMs);
         return packet;

@@ -240,12 +240,12 @@ public sealed class JpegDeltaEncoder : IFrameEncoder
         _stream.SetLength(0);
         SaveJpeg(bitmap, _stream);
         int jpegLength = (int)_stream.Length;
-        length = 12 + jpegLength;
+        length = BinaryProtocol.HeaderSize + jpegLength;
         var packet = ArrayPool<byte>.Shared.Rent(length);
         BinaryProtocol.WriteHeader(packet, BinaryProtocol.Kind.Frame, width, height);
         // GetBuffer exposes the whole internal array; only the first jpegLength bytes belong to
         // this frame.
-        Buffer.BlockCopy(_stream.GetBuffer(), 0, packet, 12, jpegLength);
+        Buffer.BlockCopy(_stream.GetBuffer(), 0, packet, BinaryProtocol.HeaderSize, jpegLength);
         return packet;
     }
 
@@ -274,10 +274,10 @@ public sealed class JpegDeltaEncoder : IFrameEncoder
         // Example: two rects of 3,000 and 5,000 JPEG bytes give 4 + 40 + 8,000 = 8,044 payload
         // bytes, 8,056 in all.
         int payloadLength = 4 + rects.Count * 20 + (int)_stream.Length;
-        length = 12 + payloadLength;
+        length = BinaryProtocol.HeaderSize + payloadLength;
         var packet = ArrayPool<byte>.Shared.Rent(length);
         BinaryProtocol.WriteHeader(packet, BinaryProtocol.Kind.FramePatch, width, height);
-        int p = 12;
+        int p = BinaryProtocol.HeaderSize;
         var span = packet.AsSpan();
         BinaryPrimitives.WriteInt32LittleEndian(span.Slice(p, 4), rects.Count);
         p += 4;
