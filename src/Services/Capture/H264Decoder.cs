@@ -50,7 +50,7 @@ public sealed class H264Decoder : IH264Decoder
         try
         {
             EnsureMFStarted();
-            var output = TransformCategoryGuids.VideoDecoder;
+            var category = TransformCategoryGuids.VideoDecoder;
             const uint flags = 0x40; // MFT_ENUM_FLAG_SORTANDFILTER
             var inputInfo = new RegisterTypeInfo
             {
@@ -62,7 +62,7 @@ public sealed class H264Decoder : IH264Decoder
                 GuidMajorType = MediaTypeGuids.Video,
                 GuidSubtype = VideoFormatGuids.NV12,
             };
-            using var activates = MFTEnumEx(output, flags, inputInfo, outputInfo);
+            using var activates = MFTEnumEx(category, flags, inputInfo, outputInfo);
             foreach (var _ in activates)
             {
                 return true;
@@ -95,7 +95,7 @@ public sealed class H264Decoder : IH264Decoder
 
     private void CreateTransform()
     {
-        var output = TransformCategoryGuids.VideoDecoder;
+        var category = TransformCategoryGuids.VideoDecoder;
         const uint flags = 0x40; // MFT_ENUM_FLAG_SORTANDFILTER
         var inputInfo = new RegisterTypeInfo
         {
@@ -107,7 +107,7 @@ public sealed class H264Decoder : IH264Decoder
             GuidMajorType = MediaTypeGuids.Video,
             GuidSubtype = VideoFormatGuids.NV12,
         };
-        using var activates = MFTEnumEx(output, flags, inputInfo, outputInfo);
+        using var activates = MFTEnumEx(category, flags, inputInfo, outputInfo);
         IMFActivate? activate = null;
         // With the sort-and-filter flag, the first entry is the preferred decoder, so only that
         // one is used.
@@ -196,7 +196,7 @@ public sealed class H264Decoder : IH264Decoder
             }
             // The size is re-read after every picture because a stream change can alter the
             // dimensions.
-            NegotiateOutputTypeIfNeeded();
+            ReadOutputSize();
             if (_outputWidth <= 0 || _outputHeight <= 0)
             {
                 Diagnostics?.Invoke($"output type has no size ({_outputWidth}x{_outputHeight})");
@@ -249,13 +249,13 @@ public sealed class H264Decoder : IH264Decoder
         var streamInfo = _transform!.GetOutputStreamInfo(0);
         // When the decoder provides its own samples, a null sample is passed. Otherwise a buffer
         // of the reported size is supplied, at least 1 byte because Size can be 0.
-        var decoderCreatesCleanSamples = (streamInfo.Flags & MftOutputStreamProvidesSamples) != 0;
+        var decoderProvidesSamples = (streamInfo.Flags & MftOutputStreamProvidesSamples) != 0;
 
         IMFSample? outputSample = null;
         IMFMediaBuffer? outputBuffer = null;
         try
         {
-            if (!decoderCreatesCleanSamples)
+            if (!decoderProvidesSamples)
             {
                 outputBuffer = MFCreateMemoryBuffer(Math.Max(1, streamInfo.Size));
                 outputSample = MFCreateSample();
@@ -270,7 +270,7 @@ public sealed class H264Decoder : IH264Decoder
             {
                 Diagnostics?.Invoke("stream change -> selecting output type");
                 SelectOutputType();
-                if (!decoderCreatesCleanSamples)
+                if (!decoderProvidesSamples)
                 {
                     outputBuffer?.Dispose();
                     outputSample?.Dispose();
@@ -371,7 +371,7 @@ public sealed class H264Decoder : IH264Decoder
             }
             if (selected)
             {
-                NegotiateOutputTypeIfNeeded();
+                ReadOutputSize();
                 Diagnostics?.Invoke($"output type set, {_outputWidth}x{_outputHeight}");
                 return;
             }
@@ -379,7 +379,7 @@ public sealed class H264Decoder : IH264Decoder
         }
     }
 
-    private void NegotiateOutputTypeIfNeeded()
+    private void ReadOutputSize()
     {
         // Pull the negotiated size from the actual output type.
         try
@@ -407,10 +407,10 @@ public sealed class H264Decoder : IH264Decoder
     {
         // This is a byte count at 4 bytes per pixel: 1920x1080 needs 8,294,400 bytes. The buffer
         // is reallocated whenever that count changes.
-        var pixelCount = width * height * 4;
-        if (_bgraBuffer is null || _bgraBuffer.Length != pixelCount)
+        var byteCount = width * height * 4;
+        if (_bgraBuffer is null || _bgraBuffer.Length != byteCount)
         {
-            _bgraBuffer = new byte[pixelCount];
+            _bgraBuffer = new byte[byteCount];
         }
         var lumaSize = width * height;
         // NV12 holds a full-size luma plane plus interleaved chroma at half that size. For

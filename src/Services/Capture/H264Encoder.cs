@@ -435,7 +435,7 @@ public sealed class H264Encoder : IFrameEncoder
         var outputInfo = _transform!.GetOutputStreamInfo(0);
         var mftProvidesBuffers = (outputInfo.Flags & 0x100) != 0; // MFT_OUTPUT_STREAM_PROVIDES_SAMPLES
 
-        IMFSample? reused = null;
+        IMFSample? outputSample = null;
         IMFMediaBuffer? outputBuffer = null;
         try
         {
@@ -444,11 +444,11 @@ public sealed class H264Encoder : IFrameEncoder
             if (!mftProvidesBuffers)
             {
                 outputBuffer = MediaFactory.MFCreateMemoryBuffer(Math.Max(1, outputInfo.Size));
-                reused = MediaFactory.MFCreateSample();
-                reused.AddBuffer(outputBuffer);
+                outputSample = MediaFactory.MFCreateSample();
+                outputSample.AddBuffer(outputBuffer);
             }
 
-            var outputBuffers = new OutputDataBuffer { StreamID = 0, Sample = reused };
+            var outputBuffers = new OutputDataBuffer { StreamID = 0, Sample = outputSample };
             var result = _transform!.ProcessOutput(ProcessOutputFlags.None, 1, ref outputBuffers, out _);
             // A failure result, including need-more-input while the encoder is still buffering, is
             // reported as no output.
@@ -457,7 +457,7 @@ public sealed class H264Encoder : IFrameEncoder
             if (sample is null) return (null, false);
 
             // Release an MFT-provided sample instead of leaking it per frame.
-            IMFSample? mftSample = reused is not null && sample.NativePointer == reused.NativePointer ? null : sample;
+            IMFSample? mftSample = outputSample is not null && sample.NativePointer == outputSample.NativePointer ? null : sample;
             try
             {
                 // Joins a multi-buffer sample into one buffer so a single copy reads the whole
@@ -483,7 +483,7 @@ public sealed class H264Encoder : IFrameEncoder
         finally
         {
             outputBuffer?.Dispose();
-            reused?.Dispose();
+            outputSample?.Dispose();
         }
     }
 
