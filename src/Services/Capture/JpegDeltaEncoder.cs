@@ -89,14 +89,13 @@ public sealed class JpegDeltaEncoder : IFrameEncoder
         var currentPixels = frame.Pixels ?? throw new InvalidOperationException("frame.Pixels must be populated (EnsurePixels) before Encode.");
 
         int stride = width * 4;
-        int sizeMark = currentPixels.Length;
         // The buffer only grows; a smaller frame is compared against the first bytes of a larger
         // buffer.
-        EnsurePrevBuffer(sizeMark);
+        EnsurePrevBuffer(currentPixels.Length);
         if (!forceKey)
         {
             List<Rectangle> rects;
-            int dirtyPixelCount, totalPixelCount;
+            int dirtyCount, totalCount;
             if (frame.DirtyRectsValid && frame.DirtyRects is not null)
             {
                 // Use the capture's own dirty rects (clamped to the frame) instead of
@@ -113,23 +112,23 @@ public sealed class JpegDeltaEncoder : IFrameEncoder
                 long patchCoveredPixels = 0;
                 foreach (var r in rects)
                     patchCoveredPixels += (long)r.Width * r.Height;
-                totalPixelCount = 100;
+                totalCount = 100;
                 // Overlapping rects count twice; the clamp caps the result at 100. Example:
                 // 1,000,000 of 2,073,600 pixels gives 48, so a patch is sent. No rects gives 0 and
                 // a patch with zero rects.
-                dirtyPixelCount = (int)Math.Clamp(patchCoveredPixels * 100 / Math.Max(1L, (long)width * height), 0, 100);
+                dirtyCount = (int)Math.Clamp(patchCoveredPixels * 100 / Math.Max(1L, (long)width * height), 0, 100);
             }
             else
             {
-                rects = ComputeDirtyRects(_prevPixels, currentPixels, stride, width, height, out dirtyPixelCount, out totalPixelCount);
+                rects = ComputeDirtyRects(_prevPixels, currentPixels, stride, width, height, out dirtyCount, out totalCount);
             }
             // A zero-size frame has no tiles and takes the keyframe path.
-            if (totalPixelCount != 0 && dirtyPixelCount <= totalPixelCount * KeyframeDirtyFraction)
+            if (totalCount != 0 && dirtyCount <= totalCount * KeyframeDirtyFraction)
             {
                 var patchPacket = BuildPatchPacket(bitmap, rects, width, height, out length);
                 // The patch path also refreshes the previous frame so the next diff runs against
                 // this one.
-                SwapPrev(currentPixels);
+                CopyToPrev(currentPixels);
                 wasKeyframe = false;
                 LastFrameTiming = (timingSettingsMs, sw.Elapsed.TotalMilliseconds - timingSettingsMs);
                 return patchPacket;
@@ -138,7 +137,7 @@ public sealed class JpegDeltaEncoder : IFrameEncoder
 
         var keyPacket = BuildKeyframePacket(bitmap, width, height, out length);
         // A keyframe also becomes the new diff base and sets _prevValid.
-        SwapPrev(currentPixels);
+        CopyToPrev(currentPixels);
         wasKeyframe = true;
         LastFrameTiming = (timingSettingsMs, sw.Elapsed.TotalMilliseconds - timingSettingsMs);
         return keyPacket;
@@ -309,7 +308,7 @@ public sealed class JpegDeltaEncoder : IFrameEncoder
     }
 
     /// <summary>Copies this frame's pixels into the previous-frame buffer used by the next diff.</summary>
-    private void SwapPrev(byte[] curPixels)
+    private void CopyToPrev(byte[] curPixels)
     {
         // _prevPixels is at least this long because EnsurePrevBuffer ran earlier in Encode.
         Buffer.BlockCopy(curPixels, 0, _prevPixels, 0, curPixels.Length);

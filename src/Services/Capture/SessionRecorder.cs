@@ -118,7 +118,7 @@ public sealed class SessionRecorder : System.IDisposable
             DebugLog.Write("Recording", $"failed to start sink writer: {ex.GetType().Name} {ex.Message}");
             // This clears OutputPath, so IsRecording turns false and later frames are ignored
             // until Begin is called again.
-            CleanupFailedWriter();
+            CleanupWriter();
             Failed?.Invoke(Localization.Instance.T("Recording_Error_StartFailed"));
             return false;
         }
@@ -184,10 +184,10 @@ public sealed class SessionRecorder : System.IDisposable
             DebugLog.Write("Recording", $"Finalize failed: {ex.GetType().Name} {ex.Message}");
         }
         // Cleanup runs even when Finalize throws, so the state always returns to idle.
-        CleanupFailedWriter();
+        CleanupWriter();
     }
 
-    private void CleanupFailedWriter()
+    private void CleanupWriter()
     {
         _writer?.Dispose();
         _writer = null;
