@@ -324,7 +324,7 @@ public sealed class CapturePipeline
         DebugLog.Write("Codec", "demoted encoder to JPEG for this session: " + why);
     }
 
-    public (double encodeMs, double drainMs) LastFrameTiming => _encoder.LastFrameTiming;
+    public (double settingsMs, double encodeMs) LastFrameTiming => _encoder.LastFrameTiming;
 
     public bool IsUsingH264 { get { lock (_lock) return _encoder is H264Encoder; } }
 

@@ -118,7 +118,7 @@ namespace BranoMex.Services.Capture
         {
             using var adapter = dxgiDevice.GetAdapter();
             if (monitorIndex < 0)
-                return adapter.EnumOutputs(0, out var o0).Failure ? null : o0;
+                return adapter.EnumOutputs(0, out var first).Failure ? null : first;
 
             string? wanted = MonitorEnumerator.GetDeviceName(monitorIndex);
             if (wanted != null)

@@ -124,10 +124,10 @@ public sealed class GdiScreenSource : IScreenSource
         {
             // Rows are copied one at a time: source rows step by the locked data.Stride,
             // destination rows by the tight _stride.
-            var width = _bounds.Width * 4;
+            var rowBytes = _bounds.Width * 4;
             for (var y = 0; y < _bounds.Height; y++)
             {
-                Marshal.Copy(data.Scan0 + y * data.Stride, _pixelBuffer!, y * _stride, width);
+                Marshal.Copy(data.Scan0 + y * data.Stride, _pixelBuffer!, y * _stride, rowBytes);
             }
         }
         finally

@@ -19,6 +19,6 @@ public interface IFrameEncoder
     /// <summary>Whether the encoder needs the frame's raw pixels.</summary>
     bool NeedsRawPixels { get; }
 
-    /// <summary>Capture and encode times of recent frames, in ms.</summary>
-    (double CaptureMs, double EncodeMs) LastFrameTiming { get; }
+    /// <summary>Settings and encode times of recent frames, in ms.</summary>
+    (double SettingsMs, double EncodeMs) LastFrameTiming { get; }
 }
