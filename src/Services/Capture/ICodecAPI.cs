@@ -3,11 +3,6 @@ using System.Runtime.InteropServices;
 namespace BranoMex.Services.Capture;
 
 /// <summary>
-/// AVEncCommonRateControlMode values of the Media Foundation codec properties.
-/// </summary>
-public enum AVEncCommonRateControlMode { CBR, PeakConstrainedVBR, UnconstrainedVBR, Quality, LowDelayVBR, GlobalVBR, GlobalLowDelayVBR }
-
-/// <summary>
 /// IUnknown-based ICodecAPI declaration (vtable ABI: IUnknown's QueryInterface/AddRef/Release
 /// followed by the interface's own slots).
 /// </summary>
