@@ -1817,7 +1817,7 @@ namespace BranoMex
                 SupportsDirect = _settings.TransportMode != "RelayOnly",
                 SupportsH264 = _settings.VideoCodec != "JPEG" && CapabilityProbe.Get().H264Decode,
                 SupportsPake = !knocking,
-                ProtocolVersion = 4,
+                ProtocolVersion = ProtocolVersion.Current,
                 SupportsOpus = true,
             });
             // The timeout is 45 s for a knock, because a person at the host has to answer the
@@ -3311,7 +3311,7 @@ namespace BranoMex
                 MaxQuality = _maxQuality,
                 HostName = Environment.MachineName,
                 SupportsPake = true,
-                ProtocolVersion = 4,
+                ProtocolVersion = ProtocolVersion.Current,
                 SupportsOpus = msg.SupportsOpus ?? false,
             });
             // Keys are installed only after ConnectAccept is sent, so the accept itself goes out
