@@ -1811,7 +1811,7 @@ namespace BranoMex
                 Type = "ConnectRequest",
                 TargetId = partnerId,
                 Password = knocking ? null : "pake:" + SecureRandom.AlphanumericCode(24),
-                SupportsE2E = knocking ? (bool?)null : true,
+                SupportsE2E = knocking ? null : true,
                 Username = Environment.UserName,
                 SupportsDelta = true,
                 SupportsDirect = _settings.TransportMode != "RelayOnly",
