@@ -3107,8 +3107,8 @@ namespace BranoMex
                 await _ws.SendAsync(new WsMessage { Type = "JPakeRound1", TargetId = msg.FromId, PakeKind = "temp", PakePayload = _hostPakeTemp.CreateRound1() });
 
                 string? secret = PasswordHasher.PakeSecretFromStored(_settings.PermanentPasswordHash);
-                string? info = PasswordHasher.PakeParamsFromStored(_settings.PermanentPasswordHash);
-                if (_allowUnattended && secret != null && info != null)
+                string? pakeParams = PasswordHasher.PakeParamsFromStored(_settings.PermanentPasswordHash);
+                if (_allowUnattended && secret != null && pakeParams != null)
                 {
                     _hostPakePerm = PakeSession.CreateForHost(secret);
                     await _ws.SendAsync(new WsMessage
@@ -3116,7 +3116,7 @@ namespace BranoMex
                         Type = "JPakeRound1",
                         TargetId = msg.FromId,
                         PakeKind = "perm",
-                        PakeSalt = info,
+                        PakeSalt = pakeParams,
                         PakePayload = _hostPakePerm.CreateRound1(),
                     });
                 }
