@@ -1570,7 +1570,7 @@ namespace BranoMex
             // selects the temp run.
             PakeSession? PakeFor(string? kind) => kind == "perm" ? viewerPakePerm : _viewerPake;
 
-            async void OnConnectMessage(object? sender2, WsMessage msg)
+            async void OnConnectMessage(object? sender, WsMessage msg)
             {
                 if (msg.Type == "ConnectAccept" && msg.FromId == partnerId)
                 {
