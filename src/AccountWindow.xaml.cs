@@ -122,7 +122,7 @@ public partial class AccountWindow : Window
     private void ManageButton_Click(object sender, RoutedEventArgs e)
     {
         var serverUrl = string.IsNullOrEmpty(_linkUrl)
-            ? (AppSettings.Load().ServerUrl ?? "wss://relay.example").Replace("wss://", "https://").Replace("ws://", "http://").TrimEnd('/')
+            ? (AppSettings.Load().ServerUrl ?? WebSocketManager.DefaultServerUrl).Replace("wss://", "https://").Replace("ws://", "http://").TrimEnd('/')
             : _linkUrl.Split("/link")[0];
         OpenUrl(serverUrl + "/dashboard.html");
     }

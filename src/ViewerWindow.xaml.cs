@@ -909,7 +909,7 @@ public partial class ViewerWindow : Window
         ChatSendButton.Content = Localization.Instance.T("Chat_Send");
 
         // The send callback does nothing; this instance is used for playback.
-        _audio = new AudioService(_ => Task.CompletedTask, 16000) { UseOpus = useOpus };
+        _audio = new AudioService(_ => Task.CompletedTask, AudioService.DefaultSampleRate) { UseOpus = useOpus };
 
         QualitySpeedLabel.Text = Localization.Instance.T("Quality_Speed");
         QualityQualityLabel.Text = Localization.Instance.T("Quality_Quality");
@@ -1232,7 +1232,7 @@ public partial class ViewerWindow : Window
             return;
         // Slice throws on fewer than 12 bytes, so a successful TryReadHeader must imply at least
         // that length.
-        var payload = span.Slice(12);
+        var payload = span.Slice(BinaryProtocol.HeaderSize);
 
         RenderKind? renderKind = kind switch
         {
@@ -1857,7 +1857,7 @@ public partial class ViewerWindow : Window
     {
         // One sample every 1000 / 15 ≈ 66.7 ms, at Background priority so sampling yields to
         // rendering and input.
-        var timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(1000.0 / 15) };
+        var timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(1000.0 / CanvasRecorder.FramesPerSecond) };
         timer.Tick += (_, _) =>
         {
             var canvas = _canvas; // snapshot of the field; the WriteableBitmap can be replaced by a new frame
