@@ -41,7 +41,7 @@ public partial class ActiveSessionOverlay : Window
     private readonly Dictionary<string, Border> _rows = new();
     private bool _positionedByUser;
 
-    public void AddOrUpdateSession(string clientId, string username)
+    public void AddSession(string clientId, string username)
     {
         // An id already present is left as is, and its row is not rebuilt.
         if (_rows.ContainsKey(clientId))

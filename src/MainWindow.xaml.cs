@@ -3347,7 +3347,7 @@ namespace BranoMex
                 _activeViewerId = msg.FromId;
                 // The direct-offer retry budget is counted per session.
                 _directOfferRetries = 0;
-                _sessionOverlay.AddOrUpdateSession(msg.FromId, PeerLabel.Sanitize(msg.Username));
+                _sessionOverlay.AddSession(msg.FromId, PeerLabel.Sanitize(msg.Username));
                 var hostBounds = MonitorEnumerator.GetBounds(_settings.MonitorIndex);
                 _sessionFrame.Show(hostBounds);
                 FileTransferButton.Visibility = _allowFileTransfer ? Visibility.Visible : Visibility.Collapsed;
